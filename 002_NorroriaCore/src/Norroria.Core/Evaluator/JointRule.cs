@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Norroria
 {
     /// <summary>A keep-out band reserved on a host panel: its ends in panel-local
@@ -8,6 +10,13 @@ namespace Norroria
         public V3 From, To;                      // band ends, panel-local (From -> To)
         public double AcrossWidth;               // across-the-band reservation
         public double AlongPadding;              // along-span padding (clearance)
+    }
+
+    /// <summary>A joint rule that reserves bands on its host panels, which other joints
+    /// (sliding-door tracks) must keep clear of. Null means none.</summary>
+    public interface IHostKeepoutProvider
+    {
+        IEnumerable<HostKeepout> HostKeepouts(FitPreset fit);
     }
 
     /// <summary>

@@ -1,5 +1,5 @@
 using System;
-using Dxf;
+using static Norroria.Dxf;
 
 namespace Norroria
 {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using static Norroria.Dxf;
 
 namespace Norroria
 {

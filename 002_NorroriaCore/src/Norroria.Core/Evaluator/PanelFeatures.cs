@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Dxf;
+using static Norroria.Dxf;
 
 namespace Norroria
 {

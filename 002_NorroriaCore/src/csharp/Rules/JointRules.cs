@@ -63,7 +63,7 @@ public class DadoJointRule : JointRule
 public class CustomFingerJointRule : FingerJointRule
 {
     public List<V3[]> Segments = new List<V3[]>();
-    protected override IEnumerable<(double c, double w)> Teeth(double jLo, double jHi, int jointAxis, EvalState st)
+    protected override IEnumerable<(double center, double width)> Teeth(double jLo, double jHi, int jointAxis, EvalState st)
     {
         if (Segments.Count == 0) throw new InvalidOperationException($"[{Name}] Custom fingers require at least one finger segment.");
         foreach (var s in Segments)

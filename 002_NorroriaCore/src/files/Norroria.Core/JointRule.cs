@@ -100,14 +100,14 @@ public class FingerJointRule : JointRule {
             tenonWidths.Add(width);
             mortiseLengths.Add(mortiseLength);
             V3 wcLocal = SetComp(pRef, jointAxis, localCenter);
-            var la = A.Geom.WorldToLocal(wcLocal);
+            (double lx, double ly, double lz) la = A.Geom.WorldToLocal(wcLocal);
             A.Features.Add(new TenonFeature {
                 SourceJoint = Name, Layer = "outline", EdgeIndex = edgeA,
                 PositionOnEdge = edgeA is 1 or 3 ? la.ly : la.lx,
                 TenonWidth = width, TenonLength = insertDepth, RootDogboneRadius = Dogbone ? st.Tool.DogboneRadius : 0
             });
             V3 wcMortise = SetComp(pRef, jointAxis, (mLo + mHi) / 2);
-            var lb = B.Geom.WorldToLocal(wcMortise);
+            (double lx, double ly, double lz) lb = B.Geom.WorldToLocal(wcMortise);
             var (zMin, zMax) = B.Geom.ZRange();
             FaceSide side = Math.Abs(lb.lz - zMax) < Math.Abs(lb.lz - zMin) ? FaceSide.Top : FaceSide.Bottom;
             if (isCorner) {
@@ -176,7 +176,7 @@ internal static V3 SetComp(V3 v, int i, double val) {
     // Whether the point at `worldJointCoord` along the joint lies at an end of the given edge of board g.
     private static bool Co(PanelGeom g, int featureEdge, double worldJointCoord, int jointAxis, V3 wcBase) {
         V3 wc = SetComp(wcBase, jointAxis, worldJointCoord);
-        var p = g.WorldToLocal(wc);
+        (double lx, double ly, double lz) p = g.WorldToLocal(wc);
         double tLoc = featureEdge is 1 or 3 ? p.ly : p.lx;
         double lim = featureEdge is 1 or 3 ? g.W : g.L;
         return Math.Abs(tLoc) < 0.01 || Math.Abs(tLoc - lim) < 0.01;
