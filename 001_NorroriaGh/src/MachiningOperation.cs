@@ -99,7 +99,7 @@ namespace Norroria.Gh
 
         // Failing here names the exact curve the user drew.
         string why=null;
-        if(!MachiningRules.Validate(op,target.Geom.T,ref why)){AddRuntimeMessage(GH_RuntimeMessageLevel.Error,"Curve "+ci+": "+why);return;}
+        if(!MachiningRules.Validate(op,target.Geom.T,out why)){AddRuntimeMessage(GH_RuntimeMessageLevel.Error,"Curve "+ci+": "+why);return;}
 
         target.Features.Add(new MachiningOperationFeature{Op=op,SourceJoint=Name,Layer=MachiningLayer.Name(op)});
         report.Add("["+target.Name+"] curve "+ci+" -> "+MachiningLayer.Name(op));

@@ -93,7 +93,7 @@ namespace Norroria.Gh
             double ldx = B2.Item1 - A.Item1, ldy = B2.Item2 - A.Item2;
             if (Math.Sqrt(ldx * ldx + ldy * ldy) < 1) throw new InvalidOperationException("[" + Name + "] The bend tenon zone is not a usable line on " + b.Name + "'s face.");
             double rot = Math.Abs(ldx) >= Math.Abs(ldy) ? 0 : 90;
-            var bz = b.Geom.ZRange();
+            (double ZMin, double ZMax) bz = b.Geom.ZRange();
             FaceSide face = Math.Abs(zk - bz.ZMax) <= Math.Abs(zk - bz.ZMin) ? FaceSide.FrontOutside : FaceSide.BackInside;
             double slotWidth = a.Geom.T + 2 * st.Fit.SideClearance;
             b.Features.Add(new MortiseFeature
@@ -294,7 +294,7 @@ namespace Norroria.Gh
         private static double HostScore(PanelResult host, Line seam)
         {
             double Outside(double value, double lo, double hi) { return value < lo ? lo - value : (value > hi ? value - hi : 0); }
-            var a = host.Geom.WorldToLocal(ToV3(seam.From)); var b = host.Geom.WorldToLocal(ToV3(seam.To)); var z = host.Geom.ZRange();
+            var a = host.Geom.WorldToLocal(ToV3(seam.From)); var b = host.Geom.WorldToLocal(ToV3(seam.To)); (double ZMin, double ZMax) z = host.Geom.ZRange();
             double normalDistance = Math.Min((Math.Abs(a.Item3 - z.ZMin) + Math.Abs(b.Item3 - z.ZMin)) / 2,
                                              (Math.Abs(a.Item3 - z.ZMax) + Math.Abs(b.Item3 - z.ZMax)) / 2);
             double surface = Math.Max(Math.Max(Outside(a.Item1, 0, host.Geom.L), Outside(b.Item1, 0, host.Geom.L)),

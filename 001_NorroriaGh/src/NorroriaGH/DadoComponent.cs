@@ -29,5 +29,15 @@ namespace Norroria.Gh
         {
             p.AddGenericParameter("Joint", "J", "→ [Solve]", GH_ParamAccess.item);
         }
+
+        protected override void SolveInstance(IGH_DataAccess DA)
+        {
+            object a = null, b = null; double d = 6;
+            DA.GetData(0, ref a); DA.GetData(1, ref b); DA.GetData(2, ref d);
+            var pa = Conv.Unwrap<PanelResult>(a); var pb = Conv.Unwrap<PanelResult>(b);
+            if (pa == null || pb == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "A/B must connect to the output of a [Board] component"); return; }
+            var rule = new DadoJointRule { Name = pa.Name + "-" + pb.Name + " dado", PanelA = pa.Key, PanelB = pb.Key, InsertDepth = d };
+            DA.SetData(0, JointData.Wrap(rule, pa, pb));
+        }
     }
 }

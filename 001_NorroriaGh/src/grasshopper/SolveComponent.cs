@@ -5,7 +5,6 @@ using System.Linq;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
-using Norroria.Core;
 
 namespace Norroria.Gh
 {

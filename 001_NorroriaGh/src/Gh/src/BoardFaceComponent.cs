@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Norroria;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.Geometry;
 

@@ -1,6 +1,7 @@
 using System;
 using Norroria;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Types;
 
 using Rhino.Geometry;
 
