@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
@@ -37,6 +38,29 @@ namespace Norroria.Tests
         public static BoardsFromLinesComponent Cabinet(double t = 18) => new BoardsFromLinesComponent()
             .List("Lines", new[] { Ln(0, 0, 600, 0), Ln(0, 400, 600, 400), Ln(0, 0, 0, 400), Ln(600, 0, 600, 400) })
             .Item("Thickness", t).List("Align", new[] { 1, 2, 1, 2 }).Run();
+
+        /// <summary>One board from Board Line, drawn on the front elevation.</summary>
+        public static object BoardLine(string name, double x0, double z0, double x1, double z1, double t = 18, int align = 1, object material = null)
+        {
+            var c = new BoardLineComponent().Item("Name", name).Item("Line", new Line(new Point3d(x0, 0, z0), new Point3d(x1, 0, z1))).Item("Thickness", t).Item("Align", align);
+            if (material != null) c.Item("Material", material);
+            return c.Run().Out("Board").Single();
+        }
+
+        /// <summary>Solve's Parts for the start's frame (with any extra boards), joined by Auto Finger Joints.</summary>
+        public static List<object> FrameParts(params object[] extraBoards)
+        {
+            var cab = Cabinet();
+            return new SolveComponent().List("Boards", cab.Out("Boards").Concat(extraBoards))
+                .List("Joints", new AutoJointsComponent().List("Boards", cab.Out("Boards")).Run().Out("Joints")).Run().Out("Parts");
+        }
+
+        /// <summary>The layer names a DXF file uses (group code 8), in order of first use.</summary>
+        public static List<string> Layers(string file)
+        {
+            var l = File.ReadAllLines(file).Select(x => x.Trim()).ToList();
+            return Enumerable.Range(0, l.Count - 1).Where(i => l[i] == "8").Select(i => l[i + 1]).Distinct().ToList();
+        }
 
         public static PanelResult Board(object wrapped) => (PanelResult)((GH_ObjectWrapper)wrapped).Value;
 

@@ -14,9 +14,6 @@ namespace Norroria.Tests
     /// <summary>The Join components, each from its component through Solve on real boards.</summary>
     public class JoinComponentTests
     {
-        static object BoardLine(string name, double x0, double z0, double x1, double z1, int align = 1) => new BoardLineComponent()
-            .Item("Name", name).Item("Line", new Line(new Point3d(x0, 0, z0), new Point3d(x1, 0, z1))).Item("Thickness", 18).Item("Align", align).Run().Out("Board").Single();
-
         static object BoardFace(Curve profile, int align = 0) => new BoardFaceComponent().Item("Profile", profile).Item("Thickness", 18).Item("Align", align).Run().Out("Board").Single();
 
         static SolveComponent Solve(IEnumerable<object> boards, IEnumerable<object> joints) => new SolveComponent().List("Boards", boards).List("Joints", joints).Run();
@@ -139,7 +136,7 @@ namespace Norroria.Tests
         [Fact]
         public void SlidingDoors_make_leaves_and_both_grooves_set_shelves_back_and_refuse_a_thick_tongue()
         {
-            var bottom = BoardLine("Bottom", 0, 0, 600, 0); var top = BoardLine("Top", 0, 400, 600, 400, 2);
+            var bottom = BoardLine("Bottom", 0, 0, 600, 0); var top = BoardLine("Top", 0, 400, 600, 400, align: 2);
             var c = new SlidingDoorComponent().Item("Bottom", bottom).Item("Top", top).Run();
             Assert.Empty(c.Msgs());
             var doors = c.Boards("Doors");

@@ -91,17 +91,14 @@ namespace Norroria.Tests
         [Fact]
         public void LayoutDxf_writes_the_cabinet_on_its_layers()
         {
-            var cab = Cabinet();
-            var parts = new SolveComponent().List("Boards", cab.Out("Boards"))
-                .List("Joints", new AutoJointsComponent().List("Boards", cab.Out("Boards")).Run().Out("Joints")).Run().Out("Parts");
+            var parts = FrameParts();
             var dir = Path.Combine(Path.GetTempPath(), "norroria-" + Guid.NewGuid().ToString("N"));
             var layout = new LayoutDxfComponent().List("Parts", parts).Item("Path", Path.Combine(dir, "cab.dxf")).Item("Write", true).Run();
 
             Assert.Empty(layout.Msgs());
             var file = layout.Out<string>("Files").Single();
             Assert.StartsWith(dir, file);
-            var layers = File.ReadAllLines(file).Select(l => l.Trim()).ToList();
-            var used = Enumerable.Range(0, layers.Count - 1).Where(i => layers[i] == "8").Select(i => layers[i + 1]).Distinct().ToList();
+            var used = Layers(file);
             Assert.Contains("SHEET", used);
             Assert.Contains("PROFILE_OUT_EM4_Z18", used);
             Assert.Contains("[No.] 1=H1  2=H2  3=V1  4=V2", layout.Text("Report"));
@@ -112,9 +109,7 @@ namespace Norroria.Tests
         [Fact]
         public void LayoutDxf_warns_when_asked_to_write_without_a_path()
         {
-            var cab = Cabinet();
-            var parts = new SolveComponent().List("Boards", cab.Out("Boards"))
-                .List("Joints", new AutoJointsComponent().List("Boards", cab.Out("Boards")).Run().Out("Joints")).Run().Out("Parts");
+            var parts = FrameParts();
             var layout = new LayoutDxfComponent().List("Parts", parts).Item("Write", true).Run();
             Assert.Contains("Write=True but no path given", layout.Msgs(GH_RuntimeMessageLevel.Warning));
             Assert.Empty(layout.Out("Files"));

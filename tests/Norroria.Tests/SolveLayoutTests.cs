@@ -16,17 +16,10 @@ namespace Norroria.Tests
     /// <summary>Solve, Layout DXF, Machining Operation, Furniture Inventory and Re-Ear Curves on real input.</summary>
     public class SolveLayoutTests
     {
-        static object Board(string name, double x0, double z0, double x1, double z1, double t = 18, object material = null)
-        {
-            var c = new BoardLineComponent().Item("Name", name).Item("Line", new Line(new Point3d(x0, 0, z0), new Point3d(x1, 0, z1))).Item("Thickness", t);
-            if (material != null) c.Item("Material", material);
-            return c.Run().Out("Board").Single();
-        }
-
         /// <summary>Bottom (0,0)-(600,0) and Side (0,0)-(0,400), T 18, a 3-finger joint Side→Bottom.</summary>
         static (object bottom, object side, object joint) SideBottom()
         {
-            object bottom = Board("Bottom", 0, 0, 600, 0), side = Board("Side", 0, 0, 0, 400);
+            object bottom = BoardLine("Bottom", 0, 0, 600, 0), side = BoardLine("Side", 0, 0, 0, 400);
             var j = new FingerJointComponent().Item("Tenon Board A", side).Item("Slotted Board B", bottom).Run();
             return (bottom, side, j.Out("Joint").Single());
         }
@@ -34,25 +27,12 @@ namespace Norroria.Tests
         static SolveComponent Solve(IEnumerable<object> boards, IEnumerable<object> joints) =>
             new SolveComponent().List("Boards", boards).List("Joints", joints);
 
-        static List<object> FrameParts(params object[] extraBoards)
-        {
-            var cab = Cabinet();
-            return Solve(cab.Out("Boards").Concat(extraBoards), new AutoJointsComponent().List("Boards", cab.Out("Boards")).Run().Out("Joints")).Run().Out("Parts");
-        }
-
         static string NewDir() => Path.Combine(Path.GetTempPath(), "norroria-" + Guid.NewGuid().ToString("N"));
 
         static LayoutDxfComponent Write(IEnumerable<object> parts, string path) =>
             new LayoutDxfComponent().List("Parts", parts).Item("Path", path).Item("Write", true);
 
         static List<string> Names(GH_Component c) => c.Out<string>("Files").Select(Path.GetFileName).ToList();
-
-        /// <summary>The layer names a DXF file uses (group code 8), in order of first use.</summary>
-        static List<string> Layers(string file)
-        {
-            var l = File.ReadAllLines(file).Select(x => x.Trim()).ToList();
-            return Enumerable.Range(0, l.Count - 1).Where(i => l[i] == "8").Select(i => l[i + 1]).Distinct().ToList();
-        }
 
         static List<string> Sizes(GH_Component c, string output = "Curves") =>
             c.Out<Curve>(output).Select(k => k.GetBoundingBox(true)).Select(b => $"{b.Max.X - b.Min.X:0.##}x{b.Max.Y - b.Min.Y:0.##}").ToList();
@@ -144,7 +124,7 @@ namespace Norroria.Tests
         public void LayoutDxf_writes_one_file_set_per_material_and_thickness()
         {
             var mdf = new MaterialComponent().Item("Custom Name", "MDF board").Run().Out("Material").Single();
-            var parts = FrameParts(Board("Loose", 1000, 0, 1400, 0, 12, mdf));
+            var parts = FrameParts(BoardLine("Loose", 1000, 0, 1400, 0, 12, material: mdf));
             var dir = NewDir();
             var c = Write(parts, Path.Combine(dir, "cab.dxf")).Run();
             Assert.Empty(c.Msgs());
@@ -224,7 +204,7 @@ namespace Norroria.Tests
             Assert.Equal("[Bottom] curve 0 -> PROFILE_IN_EM4_Z18", profile.Out<string>("Report")[0]);
             var machined = profile.Boards("Parts");
             Assert.Equal(new[] { "POCKET_EM4_Z6", "PROFILE_IN_EM4_Z18" }, machined[0].Features.OfType<MachiningOperationFeature>().Select(f => f.Layer));
-            Assert.Empty(GhHost.Board(parts[0]).Features.OfType<MachiningOperationFeature>());   // the incoming part is left as it was
+            Assert.Empty(Board(parts[0]).Features.OfType<MachiningOperationFeature>());   // the incoming part is left as it was
 
             var dir = NewDir();
             var c = Write(profile.Out("Parts"), Path.Combine(dir, "cab.dxf")).Item("True nest", false).Run();
