@@ -130,7 +130,7 @@ namespace Norroria.Gh
     static PanelResult CloneBoard(PanelResult b)=>new PanelResult
     {
       Id=b.Id,Name=b.Name,Role=b.Role,MaterialName=b.MaterialName,Material=b.Material,
-      Length=b.Length,Width=b.Width,Thickness=b.Thickness,Qty=b.Qty,Geom=b.Geom.Clone(),Profile=b.Profile,
+      Length=b.Length,Width=b.Width,Thickness=b.Thickness,Qty=b.Qty,Geom=b.Geom.Clone(),Profile=b.Profile,Cutter=b.Cutter,
       Features=new List<PanelFeature>(b.Features)
     };
   }

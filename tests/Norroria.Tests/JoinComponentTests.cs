@@ -134,6 +134,21 @@ namespace Norroria.Tests
         }
 
         [Fact]
+        public void CustomFingers_and_LayoutDxf_take_a_shaped_board_whose_edges_are_all_straight()
+        {
+            var wall = BoardLine("Wall", 0, 0, 0, 400);
+            var shelf = BoardFace(Poly(200, (0, 0), (300, 0), (300, 250), (250, 300), (0, 300)));     // one corner chamfered
+            var c = new CustomFingersComponent().Item("A", shelf).List("B", new[] { wall })
+                .List("T", new[] { new LineCurve(new Point3d(9, 50, 200), new Point3d(9, 100, 200)) }).Run();
+            Assert.Empty(c.Msgs());
+            var s = Solve(new[] { shelf, wall }, c.Out("Joints"));
+            Assert.Equal((200.0, 75.0), Feats<MortiseFeature>(s, "Wall").Select(m => (m.X, m.Y)).Single());
+            var layout = new LayoutDxfComponent().List("Parts", s.Out("Parts")).Run();     // the tenon is spliced into the exact outline
+            Assert.Empty(layout.Msgs());
+            Assert.Equal(2, layout.Out("Number Dots").Count);
+        }
+
+        [Fact]
         public void SlidingDoors_make_leaves_and_both_grooves_set_shelves_back_and_refuse_a_thick_tongue()
         {
             var bottom = BoardLine("Bottom", 0, 0, 600, 0); var top = BoardLine("Top", 0, 400, 600, 400, align: 2);

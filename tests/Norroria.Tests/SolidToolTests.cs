@@ -57,6 +57,18 @@ namespace Norroria.Tests
         }
 
         [Fact]
+        public void AutoFit_moves_a_model_far_from_the_origin_back_once()
+        {
+            var boards = new[] { Notched(), Tongue() };
+            foreach (var b in boards) b.Translate(new Vector3d(5200, 0, 0));
+            var a = new AutoFitComponent().List("Breps", boards).Run();
+            Assert.StartsWith("Model is about 5.3m from the origin", a.Msgs(GH_RuntimeMessageLevel.Remark).Single());
+            var cutters = a.Out<Brep>("Cutters").Select(XY).ToList();
+            Assert.Equal(new[] { (5239.356, 16.244, 5243.756, 20.644), (5256.244, 16.244, 5260.644, 20.644) }, cutters.Skip(3));   // the ears
+            Assert.Equal(cutters, a.Out<Brep>("Failed").Select(XY));             // the failed ones are those same pieces, in place
+        }
+
+        [Fact]
         public void ReEar_finds_the_old_ears_and_reports_the_failed_refill()
         {
             var r = new ReEarComponent().List("Breps", new[] { Eared() }).Run();

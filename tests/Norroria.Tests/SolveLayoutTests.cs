@@ -69,6 +69,18 @@ namespace Norroria.Tests
         }
 
         [Fact]
+        public void Solve_draws_the_mortise_ears_of_Features_inside_their_slots()
+        {
+            var shelf = BoardLine("Shelf", 0, 200, 600, 200); var wall = BoardLine("Wall", 0, 0, 0, 400);
+            var s = Solve(new[] { shelf, wall }, new FingerJointComponent().Item("A", shelf).Item("B", wall).Run().Out("Joint")).Run();
+            var onWall = s.Out<Curve>("Features").Where(c => c.GetBoundingBox(true).Min.X > 17.9).ToList();   // the wall's face at x = 18
+            var slots = onWall.OfType<PolylineCurve>().Select(c => c.GetBoundingBox(true)).ToList();
+            var ears = onWall.OfType<ArcCurve>().Select(c => c.GetBoundingBox(true).Center).ToList();
+            Assert.Equal((3, 12), (slots.Count, ears.Count));
+            Assert.All(ears, e => Assert.Single(slots, b => b.Contains(e)));
+        }
+
+        [Fact]
         public void Solve_refuses_a_board_fed_as_a_joint()
         {
             var (bottom, side, _) = SideBottom();
@@ -96,11 +108,21 @@ namespace Norroria.Tests
             Assert.Contains("[Nesting] Sheet 1: 4 parts, 19.4% net-shape utilization.", nest.Text("Report"));
             Assert.Equal(new[] { "cab.dxf" }, Names(nest));
             Assert.Equal(new[] { "1@310,160", "2@928,160", "3@1446,160", "4@1863,160" }, Dots(nest));   // real contours in one row
+            Directory.Delete(dir, true);
+        }
 
-            var cutOn = Write(parts, Path.Combine(dir, "c", "cab.dxf")).Item("Cut-on", true).Run();
-            Assert.Contains("[Cut-on] tool-centre path for a Ø4 bit: 4 contour(s) offset", cutOn.Text("Report"));
+        [Fact]
+        public void LayoutDxf_cut_on_grows_the_outlines_and_stabs_every_relief_ear_towards_its_corner()
+        {
+            var dir = NewDir();
+            var cutOn = Write(FrameParts(), Path.Combine(dir, "cab.dxf")).Item("Cut-on", true).Run();
+            Assert.Contains("[Cut-on] tool-centre path for a Ø4 bit: 52 contour(s) offset", cutOn.Text("Report"));
             Assert.DoesNotContain("⚠", cutOn.Text("Report"));
-            Assert.Equal(new[] { "2440x1220", "604x304", "604x304", "404x304", "404x304" }, Sizes(cutOn));   // grown by the bit radius
+            var curves = cutOn.Out<Curve>("Curves");
+            Assert.Equal(new[] { "2440x1220", "604x304", "604x304", "404x304", "404x304" }, Sizes(cutOn).Where((_, i) => curves[i].IsClosed));   // grown by the bit radius
+            var stabs = curves.Where(k => !k.IsClosed).ToList();
+            Assert.Equal(48, stabs.Count);            // every ear of the true-size file: 4 seams × 3 fingers × (2 tenon-root + 2 notch) ears
+            Assert.All(stabs, k => Assert.Equal(2.2 - 2, k.GetLength(), 6));   // from the ear's centre to one bit radius short of its rim
             Assert.Equal(new[] { "SHEET", "PROFILE_ON_EM4_Z18", "label" }, Layers(cutOn.Out<string>("Files").Single()));
             Directory.Delete(dir, true);
         }
@@ -212,6 +234,20 @@ namespace Norroria.Tests
             Assert.Equal(new[] { "cab_2_pocket.dxf", "cab_4_cut.dxf" }, Names(c));
             Assert.Contains("POCKET_EM4_Z6", Layers(c.Out<string>("Files")[0]));
             Assert.Contains("PROFILE_IN_EM4_Z18", Layers(c.Out<string>("Files")[1]));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void MachiningOperation_keeps_the_cutter_of_a_part_without_ears()
+        {
+            var parts = FrameParts(BoardLine("Loose", 1000, 0, 1400, 0));      // solved, but in no joint
+            var m = new MachiningOperationComponent().List("Parts", parts).List("Curves", new[] { Rect(1100, 100, 1200, 150, 18) })
+                .Item("Type", 1).Item("Tool", new Tool { Name = "EM", Diameter = 6 }).Run();
+            Assert.Equal("[Loose] curve 0 -> POCKET_EM6_Z6", m.Out<string>("Report")[0]);
+            var dir = NewDir();
+            var c = Write(m.Out("Parts"), Path.Combine(dir, "cab.dxf")).Run();
+            Assert.Empty(c.Msgs());
+            Assert.Contains("POCKET_EM6_Z6", Layers(c.Out<string>("Files")[0]));
             Directory.Delete(dir, true);
         }
 

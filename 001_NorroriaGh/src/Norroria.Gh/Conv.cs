@@ -107,7 +107,7 @@ namespace Norroria.Gh
                 if (m.Dogbone && m.DogboneRadius > 0)
                 {
                     double s = m.DogboneRadius / Math.Sqrt(2);
-                    foreach (var (dx, dy) in new[] { (-hx - s, -hy - s), (hx + s, -hy - s), (hx + s, hy + s), (-hx - s, hy + s) })
+                    foreach (var (dx, dy) in new[] { (-hx + s, -hy + s), (hx - s, -hy + s), (hx - s, hy - s), (-hx + s, hy - s) })
                     {
                         var c = Pt(g.LocalToWorld(m.X + dx * ax - dy * ay, m.Y + dx * ay + dy * ax, z));
                         curves.Add(new ArcCurve(new Circle(new Plane(c, Vc(g.Ez)), m.DogboneRadius)));

@@ -258,7 +258,7 @@ namespace Norroria.Gh
             var segments = new List<Dxf.ExactSegment2>();
             var splines = new List<Dxf.ExactSpline2>();
             var pieces = new List<Dxf.BoundaryPiece2>();
-            bool sawCurved = false, complete = true;
+            bool complete = true;
             foreach (var seg in parts)
             {
                 if (seg == null) { complete = false; break; }
@@ -273,7 +273,6 @@ namespace Norroria.Gh
                     var a = to2(seg.PointAtStart); var m = to2(seg.PointAt((seg.Domain.T0 + seg.Domain.T1) * 0.5)); var z = to2(seg.PointAtEnd);
                     segments.Add(new Dxf.ExactSegment2 { IsArc = true, X1 = a.Item1, Y1 = a.Item2, XM = m.Item1, YM = m.Item2, X2 = z.Item1, Y2 = z.Item2 });
                     pieces.Add(new Dxf.BoundaryPiece2 { Curved = true, X1 = a.Item1, Y1 = a.Item2, X2 = z.Item1, Y2 = z.Item2 });
-                    sawCurved = true;
                 }
                 else
                 {
@@ -289,11 +288,10 @@ namespace Norroria.Gh
                     splines.Add(spline);
                     var ps = to2(seg.PointAtStart); var pe = to2(seg.PointAtEnd);
                     pieces.Add(new Dxf.BoundaryPiece2 { Curved = true, X1 = ps.Item1, Y1 = ps.Item2, X2 = pe.Item1, Y2 = pe.Item2 });
-                    sawCurved = true;
                 }
             }
             if (complete && pieces.Count == parts.Length) loop.BoundaryPieces.AddRange(pieces);
-            if (complete && sawCurved && segments.Count + splines.Count == parts.Length)
+            if (complete && segments.Count + splines.Count == parts.Length)
             {
                 loop.ExactSegments.AddRange(segments);
                 loop.ExactSplines.AddRange(splines);
@@ -338,6 +336,10 @@ namespace Norroria.Gh
             if (!strip) foreach (var px in p.ExactSplines) if (Redrawn(px.Layer)) { strip = true; break; }
             if (strip)
             {
+                // a relief ear merged into an exact arc runs from leg to leg through the proxy corner it relieves
+                foreach (var s in p.ExactSegments.Where(s => s.IsArc && Redrawn(s.Layer) && ProxyCorner(p, s.Layer, s.XM, s.YM) && !ProxyCorner(p, s.Layer, s.X1, s.Y1)))
+                    p.Circles.Add(new Dxf.Circle2 { Layer = s.Layer, X = (s.X1 + s.X2) / 2, Y = (s.Y1 + s.Y2) / 2, R = Math.Sqrt((s.X2 - s.X1) * (s.X2 - s.X1) + (s.Y2 - s.Y1) * (s.Y2 - s.Y1)) / 2,
+                        IsEar = true, CornerX = s.XM, CornerY = s.YM });
                 foreach (var q in p.Plines.Where(q => q.ProxyOnly && Redrawn(q.Layer))) q.ProxyOnly = false;
                 p.ExactSegments.RemoveAll(s => Redrawn(s.Layer));
                 p.ExactSplines.RemoveAll(s => Redrawn(s.Layer));
@@ -379,6 +381,10 @@ namespace Norroria.Gh
             }
             return n;
         }
+
+        /// <summary>(x, y) is a vertex of a proxy polyline on <paramref name="layer"/>.</summary>
+        private static bool ProxyCorner(Dxf.Part p, string layer, double x, double y)
+            => p.Plines.Any(q => q.ProxyOnly && q.Layer == layer && q.Pts.Any(v => Math.Abs(v.Item1 - x) < 1e-6 && Math.Abs(v.Item2 - y) < 1e-6));
 
         /// <summary>Offsets a closed loop by <paramref name="r"/> both ways and keeps, when growing, the
         /// largest result bigger than the input, otherwise the largest result smaller than it. Null =

@@ -316,7 +316,7 @@ namespace Norroria.Gh
             {
                 foreach (var k in parts) k.Translate(-shift);
                 foreach (var k in cutters) k.Translate(-shift);
-                foreach (var k in _failed) k.Translate(-shift);
+                foreach (var k in _failed.Where(k => !cutters.Contains(k))) k.Translate(-shift);
             }
             DA.SetDataList(0, parts);
             DA.SetData(1, string.Join("\n", report));
