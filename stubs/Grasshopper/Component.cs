@@ -203,8 +203,6 @@ namespace Grasshopper.Kernel
 
             public int ParamCount => List.Count;
             public IGH_Param this[int index] => List[index];
-            /// <summary>Same as the indexer (the plug-in calls it by this name).</summary>
-            public IGH_Param Param(int index) => List[index];
 
             public int AddParameter(IGH_Param param, string name, string nickname, string description, GH_ParamAccess access)
             {
@@ -252,13 +250,6 @@ namespace Grasshopper.Kernel
         {
             public GH_OutputParamManager(GH_Component component) : base(component) { }
             protected override List<IGH_Param> List => Owner.Params.Output;
-
-            // Three-argument forms (item access): Grasshopper itself has no such overloads; the plug-in calls them.
-            public int AddNumberParameter(string name, string nickname, string description) => AddNumberParameter(name, nickname, description, GH_ParamAccess.item);
-            public int AddTextParameter(string name, string nickname, string description) => AddTextParameter(name, nickname, description, GH_ParamAccess.item);
-            public int AddGenericParameter(string name, string nickname, string description) => AddGenericParameter(name, nickname, description, GH_ParamAccess.item);
-            public int AddCurveParameter(string name, string nickname, string description) => AddCurveParameter(name, nickname, description, GH_ParamAccess.item);
-            public int AddBrepParameter(string name, string nickname, string description) => AddBrepParameter(name, nickname, description, GH_ParamAccess.item);
         }
     }
 
