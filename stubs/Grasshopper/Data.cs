@@ -11,7 +11,6 @@ namespace Grasshopper.Kernel.Data
     public interface IGH_Structure
     {
         int DataCount { get; }
-        bool IsEmpty { get; }
         IEnumerable<object> AllData(bool skipNulls);
     }
 
@@ -20,8 +19,6 @@ namespace Grasshopper.Kernel.Data
         private readonly List<object> _items = new List<object>();
 
         public int DataCount => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public object this[int index] => _items[index];
 
         /// <summary>Every item in order (as stored: plain values or GH_ObjectWrapper); nulls skipped if asked.</summary>
         public IEnumerable<object> AllData(bool skipNulls) => skipNulls ? _items.Where(x => x != null).ToList() : _items.ToList();

@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon (Rhino 3D's SDK), written for Norroria from the plug-in's calls; not Rhino's code.
-// Planar-region work on curves: Curve.Offset (closed curves, sharp/mitred corners) and the curve region booleans
-// (difference, union, intersection). The curves are flattened in their plane to polygons (lines exactly, arcs and
+// Planar-region work on curves: Curve.Offset (closed curves, sharp/mitred corners) and the curve region boolean
+// (difference). The curves are flattened in their plane to polygons (lines exactly, arcs and
 // splines within the given tolerance), the operation is done by the Clipper2 library (double-precision PathsD API,
 // 1e-6 resolution), and the results come back as closed PolylineCurves. Failure returns null.
 using System;
@@ -34,12 +34,6 @@ namespace Rhino.Geometry
         /// <summary>Region of A minus region of B (closed, coplanar curves). Empty array when nothing is left.</summary>
         public static Curve[] CreateBooleanDifference(Curve curveA, Curve curveB, double tolerance) =>
             CurveRegions.Boolean(ClipType.Difference, new[] { curveA }, new[] { curveB }, tolerance);
-
-        public static Curve[] CreateBooleanUnion(IEnumerable<Curve> curves, double tolerance) =>
-            CurveRegions.Boolean(ClipType.Union, curves?.ToArray(), new Curve[0], tolerance);
-
-        public static Curve[] CreateBooleanIntersection(Curve curveA, Curve curveB, double tolerance) =>
-            CurveRegions.Boolean(ClipType.Intersection, new[] { curveA }, new[] { curveB }, tolerance);
     }
 
     /// <summary>Polygon helpers shared with the Brep stand-in (planar intersections of faces).</summary>
@@ -62,26 +56,6 @@ namespace Rhino.Geometry
             }
             height = h / (pl.Count - 1);
             return path;
-        }
-
-        internal static PathD ToPath(IEnumerable<Point3d> pts, Plane plane)
-        {
-            var list = pts.ToList();
-            if (list.Count > 1 && list[0].DistanceTo(list[list.Count - 1]) <= RhinoMath.ZeroTolerance) list.RemoveAt(list.Count - 1);
-            var path = new PathD(list.Count);
-            foreach (var p in list) { var q = plane.ToLocal(p); path.Add(new PointD(q.X, q.Y)); }
-            return path;
-        }
-
-        /// <summary>Polygon boolean in a plane on point loops (each loop a ring of 3-D points near the plane);
-        /// returns closed polylines (closing vertex repeated), outer loops counter-clockwise about the plane normal,
-        /// holes clockwise. Loops of one operand combine even-odd, so an outer loop plus its holes is one region.</summary>
-        internal static List<Polyline> PlanarBoolean(ClipType op, Plane plane, IEnumerable<IEnumerable<Point3d>> subject, IEnumerable<IEnumerable<Point3d>> clip, double height = 0)
-        {
-            var s = new PathsD(subject.Select(p => ToPath(p, plane)).Where(p => p.Count >= 3));
-            var c = new PathsD((clip ?? Enumerable.Empty<IEnumerable<Point3d>>()).Select(p => ToPath(p, plane)).Where(p => p.Count >= 3));
-            var res = Clipper.BooleanOp(op, s, c, FillRule.EvenOdd, Precision);
-            return res.Where(p => p.Count >= 3).Select(p => ToPolyline(p, plane, height)).ToList();
         }
 
         static Polyline ToPolyline(PathD p, Plane plane, double height)

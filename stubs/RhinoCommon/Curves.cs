@@ -222,14 +222,6 @@ namespace Rhino.Geometry
         }
         internal abstract Curve TrimCore(double t0, double t1);
 
-        public Curve[] Split(double t)
-        {
-            var dom = Domain;
-            if (!(t > dom.T0 && t < dom.T1)) return null;
-            var a = TrimCore(dom.T0, t); var b = TrimCore(t, dom.T1);
-            return a == null || b == null ? null : new[] { a, b };
-        }
-
         public bool Reverse() { ReverseInPlace(); return true; }
 
         public virtual Curve[] DuplicateSegments() => new Curve[0];
@@ -1006,7 +998,6 @@ namespace Rhino.Geometry
         double end;
 
         public PolyCurve() { }
-        internal IReadOnlyList<Curve> Segments => segs;
         public override Interval Domain => segs.Count == 0 ? new Interval(0, 0) : new Interval(starts[0], end);
 
         internal void AppendSegment(Curve c)

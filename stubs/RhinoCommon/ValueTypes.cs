@@ -65,8 +65,6 @@ namespace Rhino.Geometry
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d v) => new Vector3d(-v.X, -v.Y, -v.Z);
-        internal Vector3d Unit() { var v = this; v.Unitize(); return v; }
-        internal bool IsTiny => Length <= RhinoMath.ZeroTolerance;
         /// <summary>opennurbs ON_3dVector::PerpendicularTo: the perpendicular Rhino picks for a plane's X axis.</summary>
         internal static Vector3d PerpendicularTo(Vector3d v)
         {
@@ -120,7 +118,6 @@ namespace Rhino.Geometry
         public double Length => T1 - T0;
         public double ParameterAt(double normalizedParameter) => (1 - normalizedParameter) * T0 + normalizedParameter * T1;
         internal double NormalizedParameterAt(double t) => T1 != T0 ? (t - T0) / (T1 - T0) : 0;
-        internal bool IncludesParameter(double t) => t >= Min && t <= Max;
         internal double Clamp(double t) => t < Min ? Min : t > Max ? Max : t;
         public override string ToString() => $"{T0},{T1}";
     }
@@ -137,7 +134,6 @@ namespace Rhino.Geometry
         public Point3d Max { get; private set; }
         public Point3d Center => (Min + Max) * 0.5;
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
-        internal Vector3d Diagonal => Max - Min;
         public void Union(BoundingBox other)
         {
             if (!other.IsValid) return;
@@ -166,14 +162,6 @@ namespace Rhino.Geometry
         internal double M00, M01, M02, M03, M10, M11, M12, M13, M20, M21, M22, M23, M30, M31, M32, M33;
 
         internal static Transform Identity => new Transform { M00 = 1, M11 = 1, M22 = 1, M33 = 1 };
-
-        internal static Transform FromRows(double[,] m) => new Transform
-        {
-            M00 = m[0, 0], M01 = m[0, 1], M02 = m[0, 2], M03 = m[0, 3],
-            M10 = m[1, 0], M11 = m[1, 1], M12 = m[1, 2], M13 = m[1, 3],
-            M20 = m[2, 0], M21 = m[2, 1], M22 = m[2, 2], M23 = m[2, 3],
-            M30 = m[3, 0], M31 = m[3, 1], M32 = m[3, 2], M33 = m[3, 3],
-        };
 
         public static Transform Translation(Vector3d motion)
         {
@@ -236,14 +224,6 @@ namespace Rhino.Geometry
             return r;
         }
 
-        internal static Transform Scale(Point3d anchor, double s)
-        {
-            var m = Identity;
-            m.M00 = s; m.M11 = s; m.M22 = s;
-            m.M03 = anchor.X * (1 - s); m.M13 = anchor.Y * (1 - s); m.M23 = anchor.Z * (1 - s);
-            return m;
-        }
-
         internal Point3d Apply(Point3d p)
         {
             double x = M00 * p.X + M01 * p.Y + M02 * p.Z + M03;
@@ -257,9 +237,6 @@ namespace Rhino.Geometry
         /// <summary>Linear part applied to a direction (no translation).</summary>
         internal Vector3d Apply(Vector3d v) => new Vector3d(
             M00 * v.X + M01 * v.Y + M02 * v.Z, M10 * v.X + M11 * v.Y + M12 * v.Z, M20 * v.X + M21 * v.Y + M22 * v.Z);
-
-        internal double Determinant3 =>
-            M00 * (M11 * M22 - M12 * M21) - M01 * (M10 * M22 - M12 * M20) + M02 * (M10 * M21 - M11 * M20);
 
         internal bool IsAffine => M30 == 0 && M31 == 0 && M32 == 0 && M33 == 1;
 
@@ -327,7 +304,6 @@ namespace Rhino.Geometry
             // a mirror keeps the frame right-handed here; Rhino's Plane.Transform does the same
             return pl;
         }
-        internal Plane Flipped() => new Plane(Origin, YAxis, XAxis, -ZAxis);
     }
 
     public struct Circle
@@ -367,7 +343,6 @@ namespace Rhino.Geometry
         public Point3d Center => Plane.Origin;
         public bool IsValid => RhinoMath.IsValidDouble(Radius) && Radius > 0 && Plane.IsValid;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
-        internal Vector3d TangentAt(double t) => Plane.XAxis * -Math.Sin(t) + Plane.YAxis * Math.Cos(t);
         public NurbsCurve ToNurbsCurve() => new Arc(this, new Interval(0, 2 * Math.PI)).ToNurbsCurve();
     }
 
@@ -399,7 +374,6 @@ namespace Rhino.Geometry
                                && Angle > RhinoMath.ZeroTolerance && Angle <= 2 * Math.PI + RhinoMath.ZeroTolerance;
         public Point3d StartPoint => PointAtAngle(AngleDomain.T0);
         public Point3d EndPoint => PointAtAngle(AngleDomain.T1);
-        internal Point3d MidPoint => PointAtAngle(AngleDomain.Mid);
         internal Point3d PointAtAngle(double a) => Plane.PointAt(Radius * Math.Cos(a), Radius * Math.Sin(a));
         internal Vector3d TangentAtAngle(double a) => Plane.XAxis * -Math.Sin(a) + Plane.YAxis * Math.Cos(a);
 
@@ -448,8 +422,6 @@ namespace Rhino.Geometry
                 return this.Any(p => p.DistanceTo(this[0]) > RhinoMath.ZeroTolerance);
             }
         }
-        internal int SegmentCount => Math.Max(0, Count - 1);
-        internal double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
 
         /// <summary>Removes vertices so that no segment is shorter than the tolerance; returns how many were removed.</summary>
         public int DeleteShortSegments(double tolerance)
