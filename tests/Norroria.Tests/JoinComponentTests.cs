@@ -232,6 +232,12 @@ namespace Norroria.Tests
 
             Assert.StartsWith("Hole Diameter 20 mm is too small: a 20 x 18 mm pivot tenon sweeps D26.907 mm", Pivot(b).Item("Hole Diameter", 20).Run().Msgs().Single());
             Assert.StartsWith("Max Angle must be greater than 0 and less than 96.026 degrees", Pivot(b).Item("Max Angle", 120).Run().Msgs().Single());
+
+            // a door drawn up its side: the hosts face its edges 1 and 3, and both ends still share one axis
+            b[2] = new BoardFaceComponent().Item("Profile", new PolylineCurve(new[] { (18, 18), (18, 382), (582, 382), (582, 18), (18, 18) }.Select(q => new Point3d(q.Item1, 20, q.Item2)))).Item("Thickness", 18).Run().Out("Board").Single();
+            report = Pivot(b).Run().Out<string>("Report");
+            Assert.StartsWith("[top] door edge 1 @ 40 mm", report[0]);
+            Assert.EndsWith("Coaxiality error 0 mm.", report[2]);
         }
 
         [Fact]

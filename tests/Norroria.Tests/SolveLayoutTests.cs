@@ -303,6 +303,13 @@ namespace Norroria.Tests
             Assert.True(ears.Single(e => e.IsClosed).TryGetCircle(out var ring, 1e-6));
             Assert.Equal(2.2, ring.Radius, 6);
             Assert.True(ring.Center.DistanceTo(new Point3d(40 - 1.1 * Math.Sqrt(2), 20 - 1.1 * Math.Sqrt(2), 0)) < 1e-6);
+
+            // an open curve that starts on an R1 ear by another curve's corner, then runs on as a wall: kept whole
+            var open = new PolylineCurve(Enumerable.Range(0, 7).Select(k => new Point3d(Math.Cos((120 + 30 * k) * Math.PI / 180) - Math.Sqrt(0.5), Math.Sin((120 + 30 * k) * Math.PI / 180) - Math.Sqrt(0.5), 0))
+                .Append(new Point3d(Math.Cos(300 * Math.PI / 180) - Math.Sqrt(0.5) - 40, Math.Sin(300 * Math.PI / 180) - Math.Sqrt(0.5), 0)));
+            c = new ReEarCurvesComponent().List("Curves", new Curve[] { new PolylineCurve(new[] { new Point3d(0, 50, 0), Point3d.Origin, new Point3d(50, 0, 0) }), open }).Item("Ear R", 2.2).Run();
+            Assert.Equal(new[] { 100, Math.Round(open.GetLength(), 6) }, c.Out<Curve>("Curves").Select(x => Math.Round(x.GetLength(), 6)));
+            Assert.Empty(c.Out("Ears"));
         }
 
         [Fact]

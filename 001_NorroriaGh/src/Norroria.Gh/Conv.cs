@@ -331,8 +331,9 @@ namespace Norroria.Gh
                 }
                 else if (f is MortiseFeature m)
                 {
-                    double hx = (m.RotationDeg < 45 ? m.SlotLength : m.SlotWidth) / 2;
-                    double hy = (m.RotationDeg < 45 ? m.SlotWidth : m.SlotLength) / 2;
+                    bool alongX = Math.Abs(Math.Cos(Rhino.RhinoMath.ToRadians(m.RotationDeg))) > Math.Sqrt(0.5);
+                    double hx = (alongX ? m.SlotLength : m.SlotWidth) / 2;
+                    double hy = (alongX ? m.SlotWidth : m.SlotLength) / 2;
                     double cz1 = m.Through ? zlo - .02 : (m.Face == FaceSide.Top ? zhi - m.PocketDepth : zlo - .02);
                     double cz2 = m.Through ? zhi + .02 : (m.Face == FaceSide.Top ? zhi + .02 : zlo + m.PocketDepth);
                     rmCutters.Add(LocalBoxBrep(g, m.X - hx, m.X + hx, m.Y - hy, m.Y + hy, cz1, cz2));
@@ -392,7 +393,11 @@ namespace Norroria.Gh
                         var curve = ProfileCurve(cut, z1);
                         var path = Vc(g.Ez) * (z2 - z1);
                         Brep loft = Surface.CreateExtrusion(curve, path)?.ToBrep()?.CapPlanarHoles(.001);
-                        if (loft == null || !loft.IsSolid) throw new InvalidOperationException("Pivot opening did not produce a closed machining cutter.");
+                        if (loft == null || !loft.IsSolid)
+                        {
+                            failedCuts++;
+                            continue;
+                        }
                         if (loft.SolidOrientation == BrepSolidOrientation.Inward) loft.Flip();
                         rmCutters.Add(loft);
                         continue;

@@ -217,7 +217,7 @@ namespace Norroria.Gh
 
             // The two ends share one pivot axis by construction; how far they
             // actually drift apart is reported rather than asserted.
-            double drift = AxisDrift(anchors[0], anchors[1], dg);
+            double drift = AxisDrift(anchors[0], anchors[1], dg, alongX);
             if (hasMax)
             {
                 report.Add($"Limited pivot 0–{maxRead:0.###} deg about Pivot Axis: a closed stop and an identical " +
@@ -268,11 +268,11 @@ namespace Norroria.Gh
             return best;
         }
 
-        static double AxisDrift(Point3d a, Point3d b, PanelGeom g)
+        static double AxisDrift(Point3d a, Point3d b, PanelGeom g, bool alongX)
         {
             var la = g.WorldToLocal(new V3(a.X, a.Y, a.Z));
             var lb = g.WorldToLocal(new V3(b.X, b.Y, b.Z));
-            double d1 = la.Item1 - lb.Item1;
+            double d1 = alongX ? la.Item1 - lb.Item1 : la.Item2 - lb.Item2;
             double d2 = la.Item3 - lb.Item3;
             return Math.Sqrt(d1 * d1 + d2 * d2);
         }

@@ -109,7 +109,7 @@ namespace Norroria.Gh
                     Count(counts, spliceWhy);
                 }
 
-                if (!closed && runs.Count > 0)
+                if (!closed && runs.Count > 0 && runs.Sum(r => r.EndEdge - r.StartEdge + 1) == ordered.Count - 1)
                 {
                     bool allCornered = true;
                     foreach (ArcRun run in runs)
@@ -591,7 +591,6 @@ namespace Norroria.Gh
                     why = $"{ordered[i].Run.Where}: the rebuilt ear does not join the contour";
                     return null;
                 }
-                ears.Add(ordered[i].Run.NewArc.DuplicateCurve());
                 double next = i + 1 < ordered.Count
                     ? ordered[i + 1].A
                     : closed ? length : Offset(domain.Max);
@@ -612,6 +611,7 @@ namespace Norroria.Gh
                 why = "the spliced contour did not close";
                 return null;
             }
+            ears.AddRange(ordered.Select(o => o.Run.NewArc.DuplicateCurve()));
             return spliced;
         }
 

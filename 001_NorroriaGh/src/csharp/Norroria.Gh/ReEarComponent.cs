@@ -180,7 +180,8 @@ namespace Norroria.Gh
                         if (trimmed != null) { B = trimmed; }
                         else
                         {
-                            foreach (var c2 in cutters) { var t = Unify(B, c2, tols); if (t != null) B = t; }
+                            int k = 0;
+                            foreach (var c2 in cutters) { var t = Unify(B, c2, tols); if (t != null) { B = t; k++; } else { lost++; bad.Add(cutPts[k]); cutCore.RemoveAt(k); cutPts.RemoveAt(k); } }
                         }
                         B.MergeCoplanarFaces(0.001);
                     }

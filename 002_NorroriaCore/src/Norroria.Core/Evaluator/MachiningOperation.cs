@@ -113,7 +113,7 @@ namespace Norroria
             if (n.Equals("sheet", StringComparison.OrdinalIgnoreCase)) return Sheet;
             if (Is("PROFILE_ON") || Is("kerf") || n.EndsWith("_cuton", StringComparison.OrdinalIgnoreCase)) return ProfileOn;
             if (Is("PROFILE_OUT") || Is("outline")) return ProfileOut;
-            if (Is("PROFILE_IN") || Is("slot_thru")) return ProfileIn;
+            if (Is("PROFILE_IN") || Is("slot_thru") || n.Equals("hole_drill", StringComparison.OrdinalIgnoreCase)) return ProfileIn;
             if (Is("POCKET") || Is("slot_blind") || Is("groove") || Is("engrave") || Is("hole_drill_d")) return Pocket;
             return null;
         }

@@ -89,7 +89,7 @@ namespace Norroria {
   if(TrackStartInset>.01||TrackEndInset>.01){
    int doorCount=doors.Count==1?Math.Max(1,doors[0].Qty):doors.Count;
    double expectedDoorWidth=(trackLength+Math.Max(0,doorCount-1)*Overlap)/doorCount;
-   if(doors.Any(dr=>Math.Abs(dr.Geom.L-expectedDoorWidth)>.05))
+   if(doors.Any(dr=>Math.Abs((Math.Abs(dr.Geom.L-expectedDoorH)<Math.Abs(dr.Geom.W-expectedDoorH)?dr.Geom.W:dr.Geom.L)-expectedDoorWidth)>.05))
     throw new InvalidOperationException($"[{Name}] Door-width validation failed after joint avoidance: expected {expectedDoorWidth:0.0} mm over the {trackLength:0.0} mm usable track.");
   }
   // Groove width = track thickness + clearance
