@@ -133,6 +133,8 @@ public static class Dxf {
     const double SquareGrainTolerance = 0.02;
     const double GrainAlignmentTolerance = 1e-6;
     const double ProfileSnapTolerance = 0.01;
+    /// <summary>How far a groove or blind edge notch runs past its ends and the panel edge.</summary>
+    const double EdgeOverrun = 0.02;
 
     /// <summary>Placement after a quarter-turn rotation: local (lx,ly) → offset where the rotated minima land at (0,0).</summary>
     public static (double X, double Y) LocalRot(Part p, int rot, double lx, double ly) {
@@ -247,10 +249,10 @@ public static class Dxf {
             if (tally.Face == FaceSide.Front) { frontBlind += tally.Area; frontN++; }
             else if (tally.Face == FaceSide.Back) { backBlind += tally.Area; backN++; }
         }
-        bool mirthrough = backBlind > frontBlind + 1e-6
+        bool showBack = backBlind > frontBlind + 1e-6
             || (Math.Abs(backBlind - frontBlind) <= 1e-6 && backN > frontN);
-        if (frontN > 0 && backN > 0) log.Add($"[DXF] {p.Name}: blind machining exists on both faces (front: {frontN} features, {frontBlind:0} mm²; back: {backN} features, {backBlind:0} mm²). " + (mirthrough ? "The back face is shown because it has more blind machining; flip the part for a second setup on the other face." : "The front face is shown because it has more blind machining; flip the part for a second setup on the other face."));
-        if (mirthrough) part.Mirrored = true;
+        if (frontN > 0 && backN > 0) log.Add($"[DXF] {p.Name}: blind machining exists on both faces (front: {frontN} features, {frontBlind:0} mm²; back: {backN} features, {backBlind:0} mm²). " + (showBack ? "The back face is shown because it has more blind machining; flip the part for a second setup on the other face." : "The front face is shown because it has more blind machining; flip the part for a second setup on the other face."));
+        if (showBack) part.Mirrored = true;
 
         // Edge joinery per edge: position along the edge, half width, and signed length
         // (positive sticks out of the outline, negative cuts into it).
@@ -281,8 +283,8 @@ public static class Dxf {
                         EarCorners(lux, luy, lux2, luy2, notchEars.Select(e => e.Item2))))
                         break;
                     AddRect(part, lay, lux, luy, lux2, luy2);
-                    foreach (var ((cx, cy), (kx, cyy)) in notchEars)
-                        AddEar(part, lay, (cx, cy), (kx, cyy), n.DogboneRadius);
+                    foreach (var ((cx, cy), (kx, ky)) in notchEars)
+                        AddEar(part, lay, (cx, cy), (kx, ky), n.DogboneRadius);
                     break; }
                 // A through mortise reaching the outline becomes an edge opening; otherwise a rectangle.
                 case MortiseFeature m: {
@@ -316,9 +318,9 @@ public static class Dxf {
                     string lay = "groove_d" + F(g.Depth); double hw = g.GrooveWidth / 2;
                     double x1, y1, x2, y2;
                     if (Math.Abs(g.X2 - g.X1) >= Math.Abs(g.Y2 - g.Y1))
-                        { x1 = Math.Min(g.X1, g.X2) - SquareGrainTolerance; y1 = g.Y1 - hw; x2 = Math.Max(g.X1, g.X2) + SquareGrainTolerance; y2 = g.Y1 + hw; }
+                        { x1 = Math.Min(g.X1, g.X2) - EdgeOverrun; y1 = g.Y1 - hw; x2 = Math.Max(g.X1, g.X2) + EdgeOverrun; y2 = g.Y1 + hw; }
                     else
-                        { x1 = g.X1 - hw; y1 = Math.Min(g.Y1, g.Y2) - SquareGrainTolerance; x2 = g.X1 + hw; y2 = Math.Max(g.Y1, g.Y2) + SquareGrainTolerance; }
+                        { x1 = g.X1 - hw; y1 = Math.Min(g.Y1, g.Y2) - EdgeOverrun; x2 = g.X1 + hw; y2 = Math.Max(g.Y1, g.Y2) + EdgeOverrun; }
                     var grooveEars = g.ReliefEars && g.ReliefRadius > 0
                         ? RectEars(x1, y1, x2, y2, g.ReliefRadius).ToList()
                         : new List<((double U, double V) Center, (double U, double V) Corner)>();
@@ -363,7 +365,7 @@ public static class Dxf {
         }
         else {
             var ol = new Pline { Layer = "outline" };
-            void B((double X, double Y) q) {
+            void AddPoint((double X, double Y) q) {
                 if (ol.Pts.Count > 0 && P2(ol.Pts[ol.Pts.Count - 1], q)) return;
                 ol.Pts.Add(q);
             }
@@ -397,17 +399,17 @@ public static class Dxf {
                 var (fix, t0, t1, ux, uy, horiz) = edges[e];
                 (double X, double Y) T(double t) => horiz ? (t, fix) : (fix, t);
                 if (!startOpen[e] && !endOpen[(e + 3) % 4])
-                    B(T(t0));
+                    AddPoint(T(t0));
                 bool asc = t1 > t0;
                 var items = itemsCW[e];
                 for (int j = 0; j < items.Count; j++) {
                     var it = items[j];
                     double pa = asc ? it.pos - it.hw : it.pos + it.hw, pb = asc ? it.pos + it.hw : it.pos - it.hw, dd = it.len;
                     var A = T(pa); var Bp = T(pb);
-                    if (!startOpen[e] || j != 0) B(A);
-                    B((A.X + ux * dd, A.Y + uy * dd));
-                    B((Bp.X + ux * dd, Bp.Y + uy * dd));
-                    if (!endOpen[e] || j != items.Count - 1) B(Bp);
+                    if (!startOpen[e] || j != 0) AddPoint(A);
+                    AddPoint((A.X + ux * dd, A.Y + uy * dd));
+                    AddPoint((Bp.X + ux * dd, Bp.Y + uy * dd));
+                    if (!endOpen[e] || j != items.Count - 1) AddPoint(Bp);
                 }
             }
             while (ol.Pts.Count > 1 && P2(ol.Pts[ol.Pts.Count - 1], ol.Pts[0])) ol.Pts.RemoveAt(ol.Pts.Count - 1);
@@ -416,7 +418,7 @@ public static class Dxf {
             part.Plines.Insert(0, ol);
         }
         // The back face is shown: mirror everything in x.
-        if (mirthrough) {
+        if (showBack) {
             foreach (var pl in part.Plines) for (int k = 0; k < pl.Pts.Count; k++)
                 pl.Pts[k] = (L - pl.Pts[k].X, pl.Pts[k].Y);
             foreach (var ci in part.Circles) { ci.X = L - ci.X; if (ci.IsEar) ci.CornerX = L - ci.CornerX; }
@@ -504,8 +506,8 @@ public static class Dxf {
     static double TwoPi => 2 * Math.PI;
     static double Wrap(double a) { a %= TwoPi; return a < 0 ? a + TwoPi : a; }
     static bool ArcIsCcw(ExactSegment2 s, double cx, double cy) {
-        double a0 = Math.Atan2(s.Y1 - cy, s.X1 - cx), am2 = Math.Atan2(s.YM - cy, s.XM - cx), a2 = Math.Atan2(s.Y2 - cy, s.X2 - cx);
-        return Wrap(am2 - a0) <= Wrap(a2 - a0);
+        double a0 = Math.Atan2(s.Y1 - cy, s.X1 - cx), am = Math.Atan2(s.YM - cy, s.XM - cx), a2 = Math.Atan2(s.Y2 - cy, s.X2 - cx);
+        return Wrap(am - a0) <= Wrap(a2 - a0);
     }
 
     /// <summary>Closest point on a segment (line clamped to the segment, arc clamped to its span).</summary>
@@ -622,21 +624,21 @@ public static class Dxf {
                     return false;
                 }
                 // A tenon's relief ears sit at its root on the profile; an inward opening's at its inner corners.
-                double rhi = it.len > 0 ? EarAt(ears, hitStart) : EarAt(ears, outStart);
-                double rho = it.len > 0 ? EarAt(ears, hitEnd) : EarAt(ears, outEnd);
-                bool ordHi = it.len > 0 && rhi > 0, ordHo = it.len > 0 && rho > 0;
-                if (ordHi && profileSegs[segStart].IsArc || ordHo && profileSegs[segEnd].IsArc) {
+                double reliefStart = it.len > 0 ? EarAt(ears, hitStart) : EarAt(ears, outStart);
+                double reliefEnd = it.len > 0 ? EarAt(ears, hitEnd) : EarAt(ears, outEnd);
+                bool rootReliefStart = it.len > 0 && reliefStart > 0, rootReliefEnd = it.len > 0 && reliefEnd > 0;
+                if (rootReliefStart && profileSegs[segStart].IsArc || rootReliefEnd && profileSegs[segEnd].IsArc) {
                     error = $"{p.Name}: the tenon at {it.pos:0.#} mm on edge {e} would need its root relief cut into a curved part " +
                         "of the outline, which is not supported. Move the tenon onto a straight run.";
                     return false;
                 }
                 var path = new List<((double X, double Y) Pt, double R)>();
-                if (ordHi) path.Add(((profileSegs[segStart].X1, profileSegs[segStart].Y1), 0));
-                path.Add((hitStart, ordHi ? rhi : 0));
-                path.Add((outStart, it.len > 0 ? 0 : rhi));
-                path.Add((outEnd, it.len > 0 ? 0 : rho));
-                path.Add((hitEnd, ordHo ? rho : 0));
-                if (ordHo) path.Add(((profileSegs[segEnd].X2, profileSegs[segEnd].Y2), 0));
+                if (rootReliefStart) path.Add(((profileSegs[segStart].X1, profileSegs[segStart].Y1), 0));
+                path.Add((hitStart, rootReliefStart ? reliefStart : 0));
+                path.Add((outStart, it.len > 0 ? 0 : reliefStart));
+                path.Add((outEnd, it.len > 0 ? 0 : reliefEnd));
+                path.Add((hitEnd, rootReliefEnd ? reliefEnd : 0));
+                if (rootReliefEnd) path.Add(((profileSegs[segEnd].X2, profileSegs[segEnd].Y2), 0));
                 if (!EmitOpenPath(path, out var spliceSegs)) {
                     error = $"{p.Name}: the joinery at {it.pos:0.#} mm on edge {e} is too close to the ends of that run of the profile " +
                         "for its corner relief to fit.";
@@ -644,9 +646,9 @@ public static class Dxf {
                 }
                 // Rebuild: the shortened start segment, the splice, the shortened end segment, then the rest of the outline.
                 var rebuilt = new List<ExactSegment2>();
-                if (!ordHi) { var cut = SubSegment(profileSegs[segStart], (profileSegs[segStart].X1, profileSegs[segStart].Y1), hitStart); if (cut != null) rebuilt.Add(cut); }
+                if (!rootReliefStart) { var cut = SubSegment(profileSegs[segStart], (profileSegs[segStart].X1, profileSegs[segStart].Y1), hitStart); if (cut != null) rebuilt.Add(cut); }
                 rebuilt.AddRange(spliceSegs);
-                if (!ordHo) { var cut = SubSegment(profileSegs[segEnd], hitEnd, (profileSegs[segEnd].X2, profileSegs[segEnd].Y2)); if (cut != null) rebuilt.Add(cut); }
+                if (!rootReliefEnd) { var cut = SubSegment(profileSegs[segEnd], hitEnd, (profileSegs[segEnd].X2, profileSegs[segEnd].Y2)); if (cut != null) rebuilt.Add(cut); }
                 for (int k = 1; k < profileSegs.Count; k++) {
                     int idx = (segEnd + k) % profileSegs.Count;
                     if (idx == segStart) break;
@@ -784,10 +786,10 @@ public static class Dxf {
     static (double x1, double x2, double y1, double y2) EdgeRectIn(double L, double W, int edge, double pos, double width, double len) {
         double hw = width / 2;
         return edge switch {
-            0 => (pos - hw, pos + hw, -0.02, len),
-            1 => (L - len, L + SquareGrainTolerance, pos - hw, pos + hw),
-            2 => (pos - hw, pos + hw, W - len, W + SquareGrainTolerance),
-            _ => (-0.02, len, pos - hw, pos + hw)
+            0 => (pos - hw, pos + hw, -EdgeOverrun, len),
+            1 => (L - len, L + EdgeOverrun, pos - hw, pos + hw),
+            2 => (pos - hw, pos + hw, W - len, W + EdgeOverrun),
+            _ => (-EdgeOverrun, len, pos - hw, pos + hw)
         };
     }
 
@@ -876,14 +878,14 @@ public static class Dxf {
 
     /// <summary>Cut-on move for a relief ear and a tool of radius <paramref name="rTool"/>: from the ear
     /// centre towards its corner, or null when it is not an ear or the tool leaves no room.</summary>
-    public static (ValueTuple<double, double> TopCenter, ValueTuple<double, double> LowCenter)? EarCutOn(Dxf.Circle2 ear, double rTool) {
+    public static ((double, double) TopCenter, (double, double) LowCenter)? EarCutOn(Circle2 ear, double rTool) {
         if (ear == null || !ear.IsEar || rTool <= 0) return null;
         var (dx, dy) = (ear.CornerX - ear.X, ear.CornerY - ear.Y);
         double d = Math.Sqrt(dx * dx + dy * dy);
         if (d < 1e-9) return null; // corner point sits on the ear's own centre
-        double len2 = Math.Min(d - rTool, ear.R - rTool);
-        if (len2 < 0.01) return null;
-        double f = len2 / d;
+        double travel = Math.Min(d - rTool, ear.R - rTool);
+        if (travel < 0.01) return null;
+        double f = travel / d;
         return ((ear.X, ear.Y), (ear.X + dx * f, ear.Y + dy * f));
     }
 
@@ -983,8 +985,7 @@ public static class Dxf {
             if (length >= GrainFromWorldZMin) return (p.UpX / length, p.UpY / length);
             if (major - minor <= SquareGrainTolerance * major) return (0, 0);
         } else if (Math.Abs(p.W - p.H) < GrainAlignmentTolerance) return (0, 0);
-        var normalized = p.W > p.H ? (1, 0) : (0, 1);
-        return (normalized.Item1, normalized.Item2);
+        return p.W > p.H ? (1, 0) : (0, 1);
     }
 
     /// <summary>A standing panel: World Z lies in its plane.</summary>
@@ -1083,8 +1084,8 @@ public static class Dxf {
             }
         }
         for (int i = 0; i < sheets.Count; i++) {
-            var part = sheets[i].Items.Sum(it => it.P.W * it.P.H);
-            log.Add($"[Layout] Sheet {i + 1}: {sheets[i].Items.Count} parts, {part / (sw * sh) * 100:0.0}% utilization.");
+            var usedArea = sheets[i].Items.Sum(it => it.P.W * it.P.H);
+            log.Add($"[Layout] Sheet {i + 1}: {sheets[i].Items.Count} parts, {usedArea / (sw * sh) * 100:0.0}% utilization.");
         }
         LogOrientation(sheets, orientation, log, "layout direction", preferenceOverriddenByFit, sw, sh);
         return sheets;
@@ -1196,12 +1197,12 @@ public static class Dxf {
             for (int x = 0; x < src.W; x++)
                 if (src.Get(x, y))
                     for (int xx = Math.Max(0, x - r), hi = Math.Min(src.W - 1, x + r); xx <= hi; xx++) tmp.Set(xx, y);
-        var out_ = new BitGrid(src.W, src.H);
+        var dilated = new BitGrid(src.W, src.H);
         for (int y = 0; y < src.H; y++)
             for (int x = 0; x < src.W; x++)
                 if (tmp.Get(x, y))
-                    for (int yy = Math.Max(0, y - r), hi = Math.Min(src.H - 1, y + r); yy <= hi; yy++) out_.Set(x, yy);
-        return out_;
+                    for (int yy = Math.Max(0, y - r), hi = Math.Min(src.H - 1, y + r); yy <= hi; yy++) dilated.Set(x, yy);
+        return dilated;
     }
 
     /// <summary>Raster overlap test: do cells <c>part</c>, placed with its origin at (<c>cx</c>,<c>cy</c>),
@@ -1328,8 +1329,8 @@ public static class Dxf {
         }
         var result = new List<(double, List<Part>, List<SheetLayout>)>();
         foreach (var g in groups) {
-            var sh2 = trueShape ? PackTrue(g, sw, sh, gap, margin, new List<string>(), cell, orientation) : Pack(g, sw, sh, gap, margin, new List<string>(), orientation);
-            result.Add((g[0].Thickness, g, sh2));
+            var packed = trueShape ? PackTrue(g, sw, sh, gap, margin, new List<string>(), cell, orientation) : Pack(g, sw, sh, gap, margin, new List<string>(), orientation);
+            result.Add((g[0].Thickness, g, packed));
         }
         return result;
     }

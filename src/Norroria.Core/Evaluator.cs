@@ -151,35 +151,35 @@ namespace Norroria
                 return vector * (1d / length);
             }
 
-            foreach (var door in jointList.OfType<SlidingDoorJointRule>())
+            foreach (var joint in jointList.OfType<SlidingDoorJointRule>())
             {
-                door.TrackStartInset = 0;
-                door.TrackEndInset = 0;
+                joint.TrackStartInset = 0;
+                joint.TrackEndInset = 0;
                 if (keepouts.Count == 0) continue;
 
-                var (bottom, top) = (Resolve(door.PanelA), Resolve(door.PanelB));
-                var frame = SlidingDoorGeometry.Create(bottom, top, door.EdgeIndex);
+                var (bottom, top) = (Resolve(joint.PanelA), Resolve(joint.PanelB));
+                var frame = SlidingDoorGeometry.Create(bottom, top, joint.EdgeIndex);
                 bottom = frame.Bottom;
                 top = frame.Top;
-                var doorNames = door.DoorNames is { Count: > 0 } ? door.DoorNames : new List<string> { door.DoorName };
+                var doorNames = joint.DoorNames is { Count: > 0 } ? joint.DoorNames : new List<string> { joint.DoorName };
                 var doors = doorNames.Select(Resolve).ToList();
                 if (doors.Count == 0) continue;
 
-                var doorThickness = door.TongueThickness > 0 ? door.TongueThickness : doors[0].Geom.T;
+                var doorThickness = joint.TongueThickness > 0 ? joint.TongueThickness : doors[0].Geom.T;
                 var clearance = doorThickness + 2 * fit.SlidingClearance;
-                var tongueOffset = door.TongueThickness > 0
-                    ? door.TonguePos == TongueSide.Inner
-                        ? (doors[0].Geom.T - door.TongueThickness) / 2
-                        : door.TonguePos == TongueSide.Outer ? -(doors[0].Geom.T - door.TongueThickness) / 2 : 0
+                var tongueOffset = joint.TongueThickness > 0
+                    ? joint.TonguePos == TongueSide.Inner
+                        ? (doors[0].Geom.T - joint.TongueThickness) / 2
+                        : joint.TonguePos == TongueSide.Outer ? -(doors[0].Geom.T - joint.TongueThickness) / 2 : 0
                     : 0;
                 var occupiedIntervals = new List<(double Start, double End)>
                 {
-                    (door.TrackOffset - clearance / 2, door.TrackOffset + clearance / 2),
-                    (door.TrackOffset + clearance + door.Rib - clearance / 2, door.TrackOffset + clearance + door.Rib + clearance / 2),
+                    (joint.TrackOffset - clearance / 2, joint.TrackOffset + clearance / 2),
+                    (joint.TrackOffset + clearance + joint.Rib - clearance / 2, joint.TrackOffset + clearance + joint.Rib + clearance / 2),
                 };
                 for (int i = 0; i < doors.Count; i++)
                 {
-                    var position = door.TrackOffset + (i % 2) * (clearance + door.Rib) + tongueOffset;
+                    var position = joint.TrackOffset + (i % 2) * (clearance + joint.Rib) + tongueOffset;
                     occupiedIntervals.Add((position - doors[i].Geom.T / 2, position + doors[i].Geom.T / 2));
                 }
                 double minTrack = occupiedIntervals.Min(item => item.Start);
@@ -212,33 +212,33 @@ namespace Norroria
                     double middleStart = occupiedStart, middleEnd = frame.TrackLength - occupiedEnd;
                     double middleThreshold = frame.TrackLength * 0.25;
                     if (middleStart > middleThreshold && middleEnd > middleThreshold)
-                        throw new InvalidOperationException($"[{door.Name}] [{keepout.Source}] occupies the middle of the sliding-door path ({occupiedStart:0.0}–{occupiedEnd:0.0} mm). A door cannot cross that joint; move the joint or split the opening.");
-                    double removal = Math.Max(0, door.ShelfClearance);
-                    if (middleStart <= middleEnd) door.TrackStartInset = Math.Max(door.TrackStartInset, occupiedEnd + removal);
-                    else door.TrackEndInset = Math.Max(door.TrackEndInset, frame.TrackLength - occupiedStart + removal);
+                        throw new InvalidOperationException($"[{joint.Name}] [{keepout.Source}] occupies the middle of the sliding-door path ({occupiedStart:0.0}–{occupiedEnd:0.0} mm). A door cannot cross that joint; move the joint or split the opening.");
+                    double removal = Math.Max(0, joint.ShelfClearance);
+                    if (middleStart <= middleEnd) joint.TrackStartInset = Math.Max(joint.TrackStartInset, occupiedEnd + removal);
+                    else joint.TrackEndInset = Math.Max(joint.TrackEndInset, frame.TrackLength - occupiedStart + removal);
                 }
 
-                double usableLength = frame.TrackLength - door.TrackStartInset - door.TrackEndInset;
-                if (usableLength <= 1) throw new InvalidOperationException($"[{door.Name}] Joint keepouts consume the sliding-door opening; only {usableLength:0.0} mm remains.");
-                if (door.TrackStartInset <= 0.01 && door.TrackEndInset <= 0.01) continue;
+                double usableLength = frame.TrackLength - joint.TrackStartInset - joint.TrackEndInset;
+                if (usableLength <= 1) throw new InvalidOperationException($"[{joint.Name}] Joint keepouts consume the sliding-door opening; only {usableLength:0.0} mm remains.");
+                if (joint.TrackStartInset <= 0.01 && joint.TrackEndInset <= 0.01) continue;
 
                 int doorCount = doors.Count == 1 ? Math.Max(1, doors[0].Qty) : doors.Count;
-                double redistributedWidth = (usableLength + Math.Max(0, doorCount - 1) * door.Overlap) / doorCount;
-                if (redistributedWidth <= door.Overlap + 1 && doorCount > 1)
-                    throw new InvalidOperationException($"[{door.Name}] Joint avoidance leaves door width {redistributedWidth:0.0} mm, too small for overlap {door.Overlap:0.0} mm.");
+                double redistributedWidth = (usableLength + Math.Max(0, doorCount - 1) * joint.Overlap) / doorCount;
+                if (redistributedWidth <= joint.Overlap + 1 && doorCount > 1)
+                    throw new InvalidOperationException($"[{joint.Name}] Joint avoidance leaves door width {redistributedWidth:0.0} mm, too small for overlap {joint.Overlap:0.0} mm.");
                 for (int i = 0; i < doors.Count; i++)
                 {
-                    var door_i = doors[i];
-                    double position = door.TrackOffset + (i % 2) * (clearance + door.Rib) + tongueOffset;
-                    door_i.Geom.Origin = frame.DoorEdgeStart + frame.Track * (door.TrackStartInset + i * (redistributedWidth - door.Overlap))
-                        + frame.Inward * position - frame.Up * door.D1;
-                    door_i.Geom.Ex = frame.Track;
-                    door_i.Geom.Ey = frame.Up;
-                    door_i.Geom.Ez = frame.Outward;
-                    door_i.Geom.L = redistributedWidth;
-                    door_i.Length = redistributedWidth;
+                    var doorPanel = doors[i];
+                    double position = joint.TrackOffset + (i % 2) * (clearance + joint.Rib) + tongueOffset;
+                    doorPanel.Geom.Origin = frame.DoorEdgeStart + frame.Track * (joint.TrackStartInset + i * (redistributedWidth - joint.Overlap))
+                        + frame.Inward * position - frame.Up * joint.D1;
+                    doorPanel.Geom.Ex = frame.Track;
+                    doorPanel.Geom.Ey = frame.Up;
+                    doorPanel.Geom.Ez = frame.Outward;
+                    doorPanel.Geom.L = redistributedWidth;
+                    doorPanel.Length = redistributedWidth;
                 }
-                log.Add($"[{door.Name}] Sliding doors and both tracks avoid host-board joints: start {door.TrackStartInset:0.0} mm, end {door.TrackEndInset:0.0} mm, usable track {usableLength:0.0} mm, door width {redistributedWidth:0.0} mm, clearance {Math.Max(0, door.ShelfClearance):0.0} mm.");
+                log.Add($"[{joint.Name}] Sliding doors and both tracks avoid host-board joints: start {joint.TrackStartInset:0.0} mm, end {joint.TrackEndInset:0.0} mm, usable track {usableLength:0.0} mm, door width {redistributedWidth:0.0} mm, clearance {Math.Max(0, joint.ShelfClearance):0.0} mm.");
             }
         }
 

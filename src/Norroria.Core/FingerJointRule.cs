@@ -82,10 +82,10 @@ public class FingerJointRule : JointRule {
             double fLo = c - w0 / 2, fHi = c + w0 / 2;
             V3 pRef = SetComp(default, ci.NormalAxis, ci.PlaneCoord);
             pRef = SetComp(pRef, zaxis, (nx0 + nx1) / 2);
-            bool exposedAEnd = Co(A.Geom, edgeA, fLo, jointAxis, pRef);
-            bool exposedBEnd = Co(A.Geom, edgeA, fHi, jointAxis, pRef);
-            bool exposedAFace = isCorner && Co(B.Geom, edgeB, fLo, jointAxis, pRef);
-            bool exposedBFace = isCorner && Co(B.Geom, edgeB, fHi, jointAxis, pRef);
+            bool exposedAEnd = AtEdgeEnd(A.Geom, edgeA, fLo, jointAxis, pRef);
+            bool exposedBEnd = AtEdgeEnd(A.Geom, edgeA, fHi, jointAxis, pRef);
+            bool exposedAFace = isCorner && AtEdgeEnd(B.Geom, edgeB, fLo, jointAxis, pRef);
+            bool exposedBFace = isCorner && AtEdgeEnd(B.Geom, edgeB, fHi, jointAxis, pRef);
             double tLo = fLo + (exposedAEnd ? 0 : st.Fit.SideClearance / 2);
             double tHi = fHi - (exposedBEnd ? 0 : st.Fit.SideClearance / 2);
             double mLo = fLo - (exposedAFace ? 0 : st.Fit.SideClearance / 2);
@@ -154,10 +154,10 @@ public class FingerJointRule : JointRule {
         int n = FingerCount;
         if (st.Ctx?.Overrides != null && st.Ctx.Overrides.TryGetValue("FingerCount", out double k)) n = (int)Math.Round(k);
         double w = (jHi - jLo) / (2 * n + 1);
-        int w0 = FingerAtEnds ? 0 : 1;
+        int firstSlot = FingerAtEnds ? 0 : 1;
         int toExclusive = 2 * n + (FingerAtEnds ? 1 : 0);
-        for (int k0 = w0; k0 < toExclusive; k0 += 2)
-            yield return (jLo + w * (k0 + 0.5), w);
+        for (int slot = firstSlot; slot < toExclusive; slot += 2)
+            yield return (jLo + w * (slot + 0.5), w);
     }
 internal static V3 SetComp(V3 v, int i, double val) {
         if (i == 0) v.X = val; else if (i == 1) v.Y = val; else v.Z = val; return v;
@@ -174,7 +174,7 @@ internal static V3 SetComp(V3 v, int i, double val) {
                $"Check for face-to-face overlap or a reversed line alignment.";
     }
     // Whether the point at `worldJointCoord` along the joint lies at an end of the given edge of board g.
-    private static bool Co(PanelGeom g, int featureEdge, double worldJointCoord, int jointAxis, V3 wcBase) {
+    private static bool AtEdgeEnd(PanelGeom g, int featureEdge, double worldJointCoord, int jointAxis, V3 wcBase) {
         V3 wc = SetComp(wcBase, jointAxis, worldJointCoord);
         (double lx, double ly, double lz) p = g.WorldToLocal(wc);
         double tLoc = featureEdge is 1 or 3 ? p.ly : p.lx;

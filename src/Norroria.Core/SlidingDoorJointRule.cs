@@ -57,8 +57,8 @@ namespace Norroria {
   }
   }
   static (double,double) ProjectionRange(PanelGeom g,V3 axis)
-  { var (zLo,zHi)=g.ZRange(); double origin=V3.Dot(g.Origin,axis),edgeA=g.L*V3.Dot(g.Ex,axis),edgeB=g.W*V3.Dot(g.Ey,axis),thick=zLo*V3.Dot(g.Ez,axis),thin=zHi*V3.Dot(g.Ez,axis);
-   return (origin+Math.Min(0,edgeA)+Math.Min(0,edgeB)+Math.Min(thick,thin),origin+Math.Max(0,edgeA)+Math.Max(0,edgeB)+Math.Max(thick,thin));
+  { var (zLo,zHi)=g.ZRange(); double origin=V3.Dot(g.Origin,axis),edgeA=g.L*V3.Dot(g.Ex,axis),edgeB=g.W*V3.Dot(g.Ey,axis),faceLo=zLo*V3.Dot(g.Ez,axis),faceHi=zHi*V3.Dot(g.Ez,axis);
+   return (origin+Math.Min(0,edgeA)+Math.Min(0,edgeB)+Math.Min(faceLo,faceHi),origin+Math.Max(0,edgeA)+Math.Max(0,edgeB)+Math.Max(faceLo,faceHi));
   }
 
   public override void Generate(EvalState st) {
@@ -103,7 +103,7 @@ namespace Norroria {
   if(TongueThickness>0&&doors.Count>1&&gw+Rib-Door.Geom.T<1) throw new InvalidOperationException($"[{Name}] The door bodies have only {gw+Rib-Door.Geom.T:0.0} mm clearance and will collide. Increase rib width to at least {Door.Geom.T-gw+1:0.0} mm, increase tongue thickness, or use thinner doors.");
 
   void Cut(PanelResult p,bool isBottom,double depth){
-   FaceSide groveFace = V3.Dot(isBottom ? frame.Up : frame.Up * -1, p.Geom.Ez) > 0 ? FaceSide.Front : FaceSide.Back;
+   FaceSide grooveFace = V3.Dot(isBottom ? frame.Up : frame.Up * -1, p.Geom.Ez) > 0 ? FaceSide.Front : FaceSide.Back;
    double groove1=TrackOffset,groove2=TrackOffset+gw+Rib;
    if(groove1-gw/2<0) throw new InvalidOperationException($"[{Name}] Edge offset {TrackOffset:0.0} mm is too small: the {gw:0.0} mm "+$"groove extends beyond selected edge {EdgeIndex} of {p.Name}. "+$"Use at least {gw/2:0.0} mm.");
    var edge=isBottom?frame.BottomEdge:frame.TopEdge; var edgeStart=frame.DoorEdgeStart+frame.Track*TrackStartInset; var edgeEnd=frame.DoorEdgeStart+frame.Track*(frame.TrackLength-TrackEndInset);
@@ -111,7 +111,7 @@ namespace Norroria {
    if(!SlidingDoorGeometry.TrackStripInside(p,x1,y1,x2,y2,edge.InwardX,edge.InwardY,groove2,gw/2)) throw new InvalidOperationException($"[{Name}] The second track does not fit inside {p.Name} along the selected edge. Reduce Edge Offset / Rib, use a narrower door or choose another edge.");
    foreach(double off in new[] {groove1,groove2})
     p.Features.Add(new GrooveFeature { SourceJoint=Name, Layer="groove",
-     X1=x1+edge.InwardX*off,Y1=y1+edge.InwardY*off,X2=x2+edge.InwardX*off,Y2=y2+edge.InwardY*off,GrooveWidth=gw,Depth=depth, Face=groveFace, ReliefEars=TrackEars, ReliefRadius=TrackEars?st.Tool.DogboneRadius:0 });
+     X1=x1+edge.InwardX*off,Y1=y1+edge.InwardY*off,X2=x2+edge.InwardX*off,Y2=y2+edge.InwardY*off,GrooveWidth=gw,Depth=depth, Face=grooveFace, ReliefEars=TrackEars, ReliefRadius=TrackEars?st.Tool.DogboneRadius:0 });
   }
   Cut(A,true,D1);Cut(B,false,D2);
   st.Log.Add($"[{Name}] Clear opening {opening:0.0}; {doors.Count} doors, height {doorH:0.0} ✓; "+ $"groove width {gw:0.0} "+ $"({(TongueThickness>0?$"tongue {tongue:0.0}":$"door thickness {tongue:0.0}")} + 2×{st.Fit.SlidingClearance:0.0} sliding clearance); "+ $"bottom groove {D1:0.0}; top groove {D2:0.0}{(this.D2>0?"":" (automatic = D1+E+2)")}; rib {Rib:0.0}; "+ $"selected edge {EdgeIndex} (top match {frame.MatchedTopEdgeIndex}); "+ $"usable track {trackLength:0.0} mm (joint keepouts {TrackStartInset:0.0}/{TrackEndInset:0.0} mm); "+ $"{(TrackEars?$"track ears on (R{st.Tool.DogboneRadius:0.0}).":"track ears off.")}");
@@ -122,10 +122,10 @@ namespace Norroria {
     { double removal=dr.Geom.T-TongueThickness;
       var removed=TonguePos==TongueSide.Centered?new[]{(FaceSide.Front,removal/2),(FaceSide.Back,removal/2)}:new[]{(TonguePos==TongueSide.Outer?FaceSide.Front:FaceSide.Back,removal)};
       bool horizontal=Math.Abs(dr.Width-expectedDoorH)<=Math.Abs(dr.Length-expectedDoorH); double doorWidth=horizontal?dr.Width:dr.Length;
-      foreach(var (center,done) in new[]{(bottomTongueLength/2,bottomTongueLength),(doorWidth-topTongueLength/2,topTongueLength)}) foreach(var side in removed)
+      foreach(var (center,bandWidth) in new[]{(bottomTongueLength/2,bottomTongueLength),(doorWidth-topTongueLength/2,topTongueLength)}) foreach(var side in removed)
        dr.Features.Add(new GrooveFeature { SourceJoint=Name, Layer="groove",
         X1=horizontal?0:center,Y1=horizontal?center:0,X2=horizontal?dr.Length:center,Y2=horizontal?center:dr.Width,
-        GrooveWidth=done,Depth=side.Item2,Face=side.Item1 });
+        GrooveWidth=bandWidth,Depth=side.Item2,Face=side.Item1 });
      }
     string mode=TonguePos==TongueSide.Centered?$"centered; machine {(Door.Geom.T-TongueThickness)/2:0.0} mm from each face; flip required":
      TonguePos==TongueSide.Inner?$"inner; machine {Door.Geom.T-TongueThickness:0.0} mm from cabinet-facing side only; no flip":

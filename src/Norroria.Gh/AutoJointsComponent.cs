@@ -82,11 +82,11 @@ namespace Norroria.Gh
                     PanelResult tenon = aFace ? B : A, mort = aFace ? A : B;
                     if (tenon.Profile != null) { log.Add("skip " + A.Name + "-" + B.Name + ": shaped board " + tenon.Name + " meets by its edge; reverse the joint manually so a rectangular board carries the tenons"); continue; }
 
-                    bool topTop = loadBearingTop && IsTopBoardSideCorner(tenon, mort, c);
+                    bool topCorner = loadBearingTop && IsTopBoardSideCorner(tenon, mort, c);
                     var ot = orig.First(o => o.Key == tenon.Key);
                     var om = orig.First(o => o.Key == mort.Key);
-                    list.Add(JointData.Wrap(new FingerJointRule { Name = tenon.Name + "-" + mort.Name, PanelA = tenon.Key, PanelB = mort.Key, FingerCount = n, InsertDepth = d, EndInset = i, FingerAtEnds = topTop }, ot, om));
-                    log.Add("finger joint " + tenon.Name + "(tenon)→" + mort.Name + "(slot)" + (topTop ? $" [load-bearing top: {n + 1} fingers, starts at both ends]" : ""));
+                    list.Add(JointData.Wrap(new FingerJointRule { Name = tenon.Name + "-" + mort.Name, PanelA = tenon.Key, PanelB = mort.Key, FingerCount = n, InsertDepth = d, EndInset = i, FingerAtEnds = topCorner }, ot, om));
+                    log.Add("finger joint " + tenon.Name + "(tenon)→" + mort.Name + "(slot)" + (topCorner ? $" [load-bearing top: {n + 1} fingers, starts at both ends]" : ""));
                 }
 
             if (list.Count == 0) AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, log.Count == 0 ? "No edge-to-face seams found — are the boards actually touching?" : "No supported edge-to-face seams were generated — read List for the skipped board pairs.");
@@ -97,8 +97,8 @@ namespace Norroria.Gh
         private static bool IsTopBoardSideCorner(PanelResult tenon, PanelResult mort, ContactInfo c)
         {
             if (Math.Abs(tenon.Geom.Ez.Z) < 0.5 || Math.Abs(mort.Geom.Ez.X) < 0.5) return false;
-            double topTop = c.AxisU == 2 ? c.UHi : c.AxisV == 2 ? c.VHi : double.NaN;
-            return !double.IsNaN(topTop) && Math.Abs(topTop - mort.Geom.WorldBox().Max(2)) <= 0.05;
+            double seamTop = c.AxisU == 2 ? c.UHi : c.AxisV == 2 ? c.VHi : double.NaN;
+            return !double.IsNaN(seamTop) && Math.Abs(seamTop - mort.Geom.WorldBox().Max(2)) <= 0.05;
         }
     }
 }

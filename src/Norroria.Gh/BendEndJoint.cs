@@ -46,18 +46,18 @@ namespace Norroria.Gh
 
         public IEnumerable<HostKeepout> HostKeepouts(FitPreset fit)
         {
-            V3 x = SeamFrom, y = SeamTo;
-            V3 w = y - x; double len = Math.Sqrt(V3.Dot(w, w));
+            V3 from = SeamFrom, to = SeamTo;
+            V3 w = to - from; double len = Math.Sqrt(V3.Dot(w, w));
             // Keep out the shoulder as well as the tenon.
             if (len > 1e-9 && ShoulderLength > 0)
             {
                 V3 u = w * (1 / len);
-                if (EndIndex == 0) x = x - u * ShoulderLength; else y = y + u * ShoulderLength;
+                if (EndIndex == 0) from = from - u * ShoulderLength; else to = to + u * ShoulderLength;
             }
             yield return new HostKeepout
             {
                 HostKey = PanelB, Source = Name + " shoulder + tenon",
-                From = x, To = y, AcrossWidth = PanelThickness + 2 * fit.SideClearance,
+                From = from, To = to, AcrossWidth = PanelThickness + 2 * fit.SideClearance,
                 AlongPadding = fit.SideClearance / 2.0
             };
         }
@@ -86,15 +86,15 @@ namespace Norroria.Gh
             });
 
             // Locate the mortise in the host's own panel coordinates.
-            V3 mid = from + du * 0.5; var mid2 = b.Geom.WorldToLocal(mid);
-            double mortX = mid2.Item1, mortY = mid2.Item2, zk = mid2.Item3;
+            V3 mid = from + du * 0.5; var localMid = b.Geom.WorldToLocal(mid);
+            double mortX = localMid.Item1, mortY = localMid.Item2, midZ = localMid.Item3;
 
-            var A = b.Geom.WorldToLocal(from); var B2 = b.Geom.WorldToLocal(to);
-            double ldx = B2.Item1 - A.Item1, ldy = B2.Item2 - A.Item2;
+            var localFrom = b.Geom.WorldToLocal(from); var localTo = b.Geom.WorldToLocal(to);
+            double ldx = localTo.Item1 - localFrom.Item1, ldy = localTo.Item2 - localFrom.Item2;
             if (Math.Sqrt(ldx * ldx + ldy * ldy) < 1) throw new InvalidOperationException("[" + Name + "] The bend tenon zone is not a usable line on " + b.Name + "'s face.");
             double rot = Math.Abs(ldx) >= Math.Abs(ldy) ? 0 : 90;
             (double ZMin, double ZMax) bz = b.Geom.ZRange();
-            FaceSide face = Math.Abs(zk - bz.ZMax) <= Math.Abs(zk - bz.ZMin) ? FaceSide.FrontOutside : FaceSide.BackInside;
+            FaceSide face = Math.Abs(midZ - bz.ZMax) <= Math.Abs(midZ - bz.ZMin) ? FaceSide.FrontOutside : FaceSide.BackInside;
             double slotWidth = a.Geom.T + 2 * st.Fit.SideClearance;
             b.Features.Add(new MortiseFeature
             {
@@ -250,7 +250,7 @@ namespace Norroria.Gh
                 !section.LengthParameter(fromLength, out ta) || !section.LengthParameter(toLength, out tb)) return null;
             Vector3d axis = kerf.RulingAxis;
             Point3d Project(Point3d point)
-            { return point + axis * (rulingCoordinate - (((point - Point3d.Origin) * axis))); }
+            { return point + axis * (rulingCoordinate - (point - Point3d.Origin) * axis); }
             Point3d InnerAt(Point3d outerPoint)
             { double tInner; if (!inner.ClosestPoint(outerPoint, out tInner)) return Point3d.Unset; return inner.PointAt(tInner); }
             if (!axis.Unitize()) return null;
@@ -275,7 +275,7 @@ namespace Norroria.Gh
             if (!section.LengthParameter(Math.Max(0, fromLength), out ta) ||
                 !section.LengthParameter(Math.Min(section.GetLength(), toLength), out tb)) return false;
             Vector3d axis = kerf.RulingAxis;
-            Point3d Project(Point3d point) { return point + axis * (rulingCoordinate - (((point - Point3d.Origin) * axis))); }
+            Point3d Project(Point3d point) { return point + axis * (rulingCoordinate - (point - Point3d.Origin) * axis); }
             Point3d MidSkin(Point3d outer)
             {
                 var other = kerf.AssemblyInnerSection; double ti;

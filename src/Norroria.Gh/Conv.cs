@@ -254,13 +254,13 @@ namespace Norroria.Gh
         {
             double s = r / Math.Sqrt(2); const double e = 0.01;
             double edgeLength = edge == 0 || edge == 2 ? g.L : g.W;
-            bool root = pos - hw > e, rootAtHi = pos + hw < edgeLength - e;
+            bool rootAtLo = pos - hw > e, rootAtHi = pos + hw < edgeLength - e;
             switch (edge)
             {
-                case 0: if (root) yield return (pos - hw + s, depth - s); if (rootAtHi) yield return (pos + hw - s, depth - s); break;
-                case 2: if (root) yield return (pos - hw + s, g.W - depth + s); if (rootAtHi) yield return (pos + hw - s, g.W - depth + s); break;
-                case 1: if (root) yield return (g.L - depth + s, pos - hw + s); if (rootAtHi) yield return (g.L - depth + s, pos + hw - s); break;
-                default: if (root) yield return (depth - s, pos - hw + s); if (rootAtHi) yield return (depth - s, pos + hw - s); break;
+                case 0: if (rootAtLo) yield return (pos - hw + s, depth - s); if (rootAtHi) yield return (pos + hw - s, depth - s); break;
+                case 2: if (rootAtLo) yield return (pos - hw + s, g.W - depth + s); if (rootAtHi) yield return (pos + hw - s, g.W - depth + s); break;
+                case 1: if (rootAtLo) yield return (g.L - depth + s, pos - hw + s); if (rootAtHi) yield return (g.L - depth + s, pos + hw - s); break;
+                default: if (rootAtLo) yield return (depth - s, pos - hw + s); if (rootAtHi) yield return (depth - s, pos + hw - s); break;
             }
         }
 
@@ -269,13 +269,13 @@ namespace Norroria.Gh
         {
             // Relief at the concave corners where the tenon meets the board edge.
             double s = r / Math.Sqrt(2), edgeLength = edge == 0 || edge == 2 ? g.L : g.W;
-            bool root = pos - hw > 0.01, rootAtHi = pos + hw < edgeLength - 0.01;
+            bool rootAtLo = pos - hw > 0.01, rootAtHi = pos + hw < edgeLength - 0.01;
             switch (edge)
             {
-                case 0: if (root) yield return (pos - hw - s, -s); if (rootAtHi) yield return (pos + hw + s, -s); break;
-                case 2: if (root) yield return (pos - hw - s, g.W + s); if (rootAtHi) yield return (pos + hw + s, g.W + s); break;
-                case 1: if (root) yield return (g.L + s, pos - hw - s); if (rootAtHi) yield return (g.L + s, pos + hw + s); break;
-                default: if (root) yield return (-s, pos - hw - s); if (rootAtHi) yield return (-s, pos + hw + s); break;
+                case 0: if (rootAtLo) yield return (pos - hw - s, -s); if (rootAtHi) yield return (pos + hw + s, -s); break;
+                case 2: if (rootAtLo) yield return (pos - hw - s, g.W + s); if (rootAtHi) yield return (pos + hw + s, g.W + s); break;
+                case 1: if (rootAtLo) yield return (g.L + s, pos - hw - s); if (rootAtHi) yield return (g.L + s, pos + hw + s); break;
+                default: if (rootAtLo) yield return (-s, pos - hw - s); if (rootAtHi) yield return (-s, pos + hw + s); break;
             }
         }
 
@@ -317,13 +317,13 @@ namespace Norroria.Gh
                     addCutters.Add(LocalBoxBrep(g, x0, x1, y0, y1, zlo, zhi));
                     if (tn.RootDogboneRadius > 0)
                         foreach (var ear in TenonRootEars(g, tn.EdgeIndex, tn.PositionOnEdge, tn.TenonWidth / 2, tn.RootDogboneRadius))
-                            rmCutters.Add(LocalCyl(g, ear.X, ear.Y, zlo - .02, zhi + .02, tn.RootDogboneRadius));
+                            rmCutters.Add(LocalCyl(g, ear.X, ear.Y, zlo - Overcut, zhi + Overcut, tn.RootDogboneRadius));
                 }
                 else if (f is NotchFeature nf)
                 {
                     var (x0, x1, y0, y1) = EdgeRect(g, nf.EdgeIndex, nf.PositionOnEdge, nf.Width, nf.Depth, false);
-                    double cz1 = nf.Through ? zlo - .02 : (nf.Face == FaceSide.Top ? zhi - nf.PocketDepth : zlo - .02);
-                    double cz2 = nf.Through ? zhi + .02 : (nf.Face == FaceSide.Top ? zhi + .02 : zlo + nf.PocketDepth);
+                    double cz1 = nf.Through ? zlo - Overcut : (nf.Face == FaceSide.Top ? zhi - nf.PocketDepth : zlo - Overcut);
+                    double cz2 = nf.Through ? zhi + Overcut : (nf.Face == FaceSide.Top ? zhi + Overcut : zlo + nf.PocketDepth);
                     rmCutters.Add(LocalBoxBrep(g, x0, x1, y0, y1, cz1, cz2));
                     if (nf.Dogbone && nf.DogboneRadius > 0)
                         foreach (var ear in NotchEars(g, nf.EdgeIndex, nf.PositionOnEdge, nf.Width / 2, nf.Depth, nf.DogboneRadius))
@@ -334,8 +334,8 @@ namespace Norroria.Gh
                     bool alongX = Math.Abs(Math.Cos(Rhino.RhinoMath.ToRadians(m.RotationDeg))) > Math.Sqrt(0.5);
                     double hx = (alongX ? m.SlotLength : m.SlotWidth) / 2;
                     double hy = (alongX ? m.SlotWidth : m.SlotLength) / 2;
-                    double cz1 = m.Through ? zlo - .02 : (m.Face == FaceSide.Top ? zhi - m.PocketDepth : zlo - .02);
-                    double cz2 = m.Through ? zhi + .02 : (m.Face == FaceSide.Top ? zhi + .02 : zlo + m.PocketDepth);
+                    double cz1 = m.Through ? zlo - Overcut : (m.Face == FaceSide.Top ? zhi - m.PocketDepth : zlo - Overcut);
+                    double cz2 = m.Through ? zhi + Overcut : (m.Face == FaceSide.Top ? zhi + Overcut : zlo + m.PocketDepth);
                     rmCutters.Add(LocalBoxBrep(g, m.X - hx, m.X + hx, m.Y - hy, m.Y + hy, cz1, cz2));
                     if (m.Dogbone && m.DogboneRadius > 0)
                         foreach (var ear in MortiseEars(g, m.X, m.Y, hx, hy, m.DogboneRadius))
@@ -347,14 +347,14 @@ namespace Norroria.Gh
                     double x0, x1, y0, y1;
                     if (Math.Abs(gr.X2 - gr.X1) >= Math.Abs(gr.Y2 - gr.Y1))
                     {
-                        x0 = Math.Min(gr.X1, gr.X2) - .02; x1 = Math.Max(gr.X1, gr.X2) + .02; y0 = gr.Y1 - hw; y1 = gr.Y1 + hw;
+                        x0 = Math.Min(gr.X1, gr.X2) - Overcut; x1 = Math.Max(gr.X1, gr.X2) + Overcut; y0 = gr.Y1 - hw; y1 = gr.Y1 + hw;
                     }
-                    else { y0 = Math.Min(gr.Y1, gr.Y2) - .02; y1 = Math.Max(gr.Y1, gr.Y2) + .02; x0 = gr.X1 - hw; x1 = gr.X1 + hw; }
-                    double cz1 = gr.Face == FaceSide.Top ? zhi - gr.Depth : zlo - .02;
-                    double cz2 = gr.Face == FaceSide.Top ? zhi + .02 : zlo + gr.Depth;
+                    else { y0 = Math.Min(gr.Y1, gr.Y2) - Overcut; y1 = Math.Max(gr.Y1, gr.Y2) + Overcut; x0 = gr.X1 - hw; x1 = gr.X1 + hw; }
+                    double cz1 = gr.Face == FaceSide.Top ? zhi - gr.Depth : zlo - Overcut;
+                    double cz2 = gr.Face == FaceSide.Top ? zhi + Overcut : zlo + gr.Depth;
                     rmCutters.Add(LocalBoxBrep(g, x0, x1, y0, y1, cz1, cz2));
                     if (gr.ReliefEars && gr.ReliefRadius > 0)
-                        foreach (var ear in GrooveEars(gr, .02))
+                        foreach (var ear in GrooveEars(gr, Overcut))
                             rmCutters.Add(LocalCyl(g, ear.X, ear.Y, cz1, cz2, gr.ReliefRadius));
                 }
                 else if (f is KerfFeature kf)
@@ -367,12 +367,12 @@ namespace Norroria.Gh
                         continue;
                     }
                     double ux = dx / len, uy = dy / len, px = uy, py = -ux;
-                    double x0 = kf.X1 - ux * .02, y0 = kf.Y1 - uy * .02;
+                    double x0 = kf.X1 - ux * Overcut, y0 = kf.Y1 - uy * Overcut;
                     Func<V3, double, Point3d> at = (q, extraZ) => Pt(
                         g.LocalToWorld(x0 + px * q.X, y0 + py * q.X, zhi - kf.Depth + q.Z + extraZ));
-                    var pts = new List<Point3d>(); pts.Add(at(kf.SlotBoundary[0], .02));
+                    var pts = new List<Point3d>(); pts.Add(at(kf.SlotBoundary[0], Overcut));
                     pts.AddRange(kf.SlotBoundary.Select(q => at(q, 0)));
-                    pts.Add(at(kf.SlotBoundary[kf.SlotBoundary.Count - 1], .02)); pts.Add(pts[0]);
+                    pts.Add(at(kf.SlotBoundary[kf.SlotBoundary.Count - 1], Overcut)); pts.Add(pts[0]);
                     Vector3d sweep = Vc(g.Ex) * (ux * (len + .04)) + Vc(g.Ey) * (uy * (len + .04));
                     Brep cutter = Surface.CreateExtrusion(new PolylineCurve(pts), sweep)?.ToBrep().CapPlanarHoles(.001);
                     if (cutter == null || !cutter.IsValid || !cutter.IsSolid)
@@ -387,27 +387,27 @@ namespace Norroria.Gh
                 {
                     if (hf.Contour != null)
                     {
-                        double z1 = hf.Depth <= 0 || hf.Face == FaceSide.Bottom ? zlo - .02 : zhi - hf.Depth;
-                        double z2 = hf.Depth <= 0 || hf.Face == FaceSide.Top ? zhi + .02 : zlo + hf.Depth;
+                        double z1 = hf.Depth <= 0 || hf.Face == FaceSide.Bottom ? zlo - Overcut : zhi - hf.Depth;
+                        double z2 = hf.Depth <= 0 || hf.Face == FaceSide.Top ? zhi + Overcut : zlo + hf.Depth;
                         PanelResult cut = new PanelResult { Geom = g, Profile = hf.Contour };
                         var curve = ProfileCurve(cut, z1);
                         var path = Vc(g.Ez) * (z2 - z1);
-                        Brep loft = Surface.CreateExtrusion(curve, path)?.ToBrep()?.CapPlanarHoles(.001);
-                        if (loft == null || !loft.IsSolid)
+                        Brep cutter = Surface.CreateExtrusion(curve, path)?.ToBrep()?.CapPlanarHoles(.001);
+                        if (cutter == null || !cutter.IsSolid)
                         {
                             failedCuts++;
                             continue;
                         }
-                        if (loft.SolidOrientation == BrepSolidOrientation.Inward) loft.Flip();
-                        rmCutters.Add(loft);
+                        if (cutter.SolidOrientation == BrepSolidOrientation.Inward) cutter.Flip();
+                        rmCutters.Add(cutter);
                         continue;
                     }
                     // Zero depth bores through; otherwise add 0.02 overtravel.
-                    double boreDepth = hf.Depth <= 0 ? (zhi - zlo) + .04 : hf.Depth + .02;
+                    double boreDepth = hf.Depth <= 0 ? (zhi - zlo) + .04 : hf.Depth + Overcut;
                     boreDepth += .01; // exact-contact solid difference guard
                     double startZ = hf.Face == FaceSide.Top ? zhi : zlo;
                     var dir = hf.Face == FaceSide.Top ? -Vc(g.Ez) : Vc(g.Ez);
-                    var basePt = Pt(g.LocalToWorld(hf.X, hf.Y, startZ)) - dir * .02;
+                    var basePt = Pt(g.LocalToWorld(hf.X, hf.Y, startZ)) - dir * Overcut;
                     var cyl = new Cylinder(new Circle(new Plane(basePt, dir), hf.Diameter / 2), boreDepth);
                     rmCutters.Add(cyl.ToBrep(true, true));
                 }
@@ -440,8 +440,8 @@ namespace Norroria.Gh
                         break;
                     }
                 }
-                var unioned = TrySingle(Brep.CreateBooleanDifference(new Brep[] { board }, parts, 0.01));
-                if (unioned != null) board = unioned;
+                var difference = TrySingle(Brep.CreateBooleanDifference(new Brep[] { board }, parts, 0.01));
+                if (difference != null) board = difference;
                 else foreach (var cutter in parts)
                     {
                         Brep next = null;
@@ -457,9 +457,9 @@ namespace Norroria.Gh
             var merged = board.DuplicateBrep();
             if (merged != null && merged.MergeCoplanarFaces(0.01))
             {
-                double expected = System.Math.Abs(board.GetVolume());
-                double merge = System.Math.Abs(merged.GetVolume());
-                bool volumeIntact = expected <= 0 || System.Math.Abs(merge - expected) <= System.Math.Max(1e-6, expected * 1e-6);
+                double expected = Math.Abs(board.GetVolume());
+                double mergedVolume = Math.Abs(merged.GetVolume());
+                bool volumeIntact = expected <= 0 || Math.Abs(mergedVolume - expected) <= Math.Max(1e-6, expected * 1e-6);
                 if (merged.IsValid && merged.IsSolid && volumeIntact)
                 {
                     board = merged;

@@ -70,8 +70,8 @@ namespace Norroria.Gh
                     "do not rebuild them as one smooth NURBS curve.");
                 return;
             }
-            bool[] curved = pieces.Select(piece => piece != null && piece.IsLinear(tol)).ToArray();
-            if (curved.All(value => value))
+            bool[] straight = pieces.Select(piece => piece != null && piece.IsLinear(tol)).ToArray();
+            if (straight.All(value => value))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "No curved corner segments were found.");
                 return;
@@ -80,18 +80,18 @@ namespace Norroria.Gh
             {
                 int previous = (i - 1 + pieces.Length) % pieces.Length;
                 int next = (i + 1) % pieces.Length;
-                if (!curved[i] && (!curved[previous] || !curved[next]))
+                if (!straight[i] && (!straight[previous] || !straight[next]))
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
                         "Each curved corner must have one straight segment immediately before and after it.");
                     return;
                 }
-                if (curved[i] && (curved[previous] || curved[next]))
+                if (straight[i] && (straight[previous] || straight[next]))
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "The outline must alternate straight edges and curved corners.");
                     return;
                 }
-                if (curved[i] && pieces[i].GetLength() <= 2.0 * outerEnd + tol)
+                if (straight[i] && pieces[i].GetLength() <= 2.0 * outerEnd + tol)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
                         $"Straight segment {i + 1} is too short for two end zones of Tenon {tenonWidth:0.###} + Shoulder {shoulderLength:0.###} mm.");
@@ -106,30 +106,30 @@ namespace Norroria.Gh
             var tenons = new List<Curve>();
             for (int i = 0; i < pieces.Length; i++)
             {
-                if (curved[i])
+                if (straight[i])
                 {
                     // A host meets each curve and has both Tenon and Shoulder removed at each end.
                     double hostLength = pieces[i].GetLength();
-                    var horizontalHost = TrimByLength(pieces[i], outerEnd, hostLength - outerEnd);
-                    if (horizontalHost == null)
+                    var host = TrimByLength(pieces[i], outerEnd, hostLength - outerEnd);
+                    if (host == null)
                     { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Could not split straight segment {i + 1}."); return; }
-                    hostPaths.Add(horizontalHost);
-                    var breakMap = TrimByLength(pieces[i], outerEnd, hostLength - outerEnd);
-                    if (breakMap == null)
+                    hostPaths.Add(host);
+                    var breakSpan = TrimByLength(pieces[i], outerEnd, hostLength - outerEnd);
+                    if (breakSpan == null)
                     { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Could not locate break points on straight segment {i + 1}."); return; }
-                    breaks.Add(breakMap.PointAtStart);
-                    breaks.Add(breakMap.PointAtEnd);
+                    breaks.Add(breakSpan.PointAtStart);
+                    breaks.Add(breakSpan.PointAtEnd);
                 }
                 else
                 {
                     int hostBefore = (i - 1 + pieces.Length) % pieces.Length;
                     int hostAfter = (i + 1) % pieces.Length;
                     double beforeLength = pieces[hostBefore].GetLength();
-                    var beforeTenon = TrimByLength(pieces[hostBefore], beforeLength - outerEnd, beforeLength);
+                    var beforeEndZone = TrimByLength(pieces[hostBefore], beforeLength - outerEnd, beforeLength);
                     var curveCopy = pieces[i].DuplicateCurve();
-                    var afterShoulder = TrimByLength(pieces[hostAfter], 0, outerEnd);
-                    var joined = beforeTenon == null || curveCopy == null || afterShoulder == null
-                        ? null : Curve.JoinCurves(new[] { beforeTenon, curveCopy, afterShoulder }, tol, true);
+                    var afterEndZone = TrimByLength(pieces[hostAfter], 0, outerEnd);
+                    var joined = beforeEndZone == null || curveCopy == null || afterEndZone == null
+                        ? null : Curve.JoinCurves(new[] { beforeEndZone, curveCopy, afterEndZone }, tol, true);
                     if (joined == null || joined.Length != 1)
                     { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Could not join curved corner {i + 1} to its shoulders."); return; }
                     bendPaths.Add(joined[0]);

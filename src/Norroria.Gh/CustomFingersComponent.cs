@@ -36,18 +36,18 @@ namespace Norroria.Gh
         protected override void SolveInstance(IGH_DataAccess DA)
         {
             object src = null;
-            var bsr = new List<object>();
+            var bItems = new List<object>();
             var crvs = new List<Curve>();
             double d = 0;
             DA.GetData(0, ref src);
-            DA.GetDataList(1, bsr);
+            DA.GetDataList(1, bItems);
             DA.GetDataList(2, crvs);
             DA.GetData(3, ref d);
             var sourceA = Conv.Unwrap<PanelResult>(src);
             if (sourceA == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "A must connect to the output of a [Board] component"); return; }
             var sourceBs = new List<PanelResult>();
             var sourceSeen = new HashSet<string>();
-            foreach (var item in bsr)
+            foreach (var item in bItems)
             {
                 var b = Conv.Unwrap<PanelResult>(item);
                 if (b == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Every B item must come from a [Board] component"); return; }
@@ -70,7 +70,7 @@ namespace Norroria.Gh
                     $"None of the supplied B boards forms a valid edge-to-face seam with {sourceA.Name}. {string.Join(" ", seamNotes)}");
                 return;
             }
-            var toothsByB = sourceBs.ToDictionary(b => b.Key, _ => new List<V3[]>());
+            var teethByB = sourceBs.ToDictionary(b => b.Key, _ => new List<V3[]>());
             for (int i = 0; i < crvs.Count; i++)
             {
                 var curve = crvs[i];
@@ -90,13 +90,13 @@ namespace Norroria.Gh
                     return;
                 }
                 var bb = curve.GetBoundingBox(true);
-                toothsByB[owners[0].Board.Key].Add(new[] { new V3(bb.Min.X, bb.Min.Y, bb.Min.Z), new V3(bb.Max.X, bb.Max.Y, bb.Max.Z) });
+                teethByB[owners[0].Board.Key].Add(new[] { new V3(bb.Min.X, bb.Min.Y, bb.Min.Z), new V3(bb.Max.X, bb.Max.Y, bb.Max.Z) });
             }
             var joints = new List<object>();
             foreach (var seam in seams)
             {
                 var sourceB = seam.Board;
-                var teeth = toothsByB[sourceB.Key];
+                var teeth = teethByB[sourceB.Key];
                 if (teeth.Count == 0) continue;
                 JointRule rule = seam.Shaped == null
                     ? (JointRule)new CustomFingerJointRule
@@ -130,27 +130,27 @@ namespace Norroria.Gh
             var contact = ContactFinder.Find(a.Geom.WorldBox(), b.Geom.WorldBox());
             if (contact == null) throw new InvalidOperationException(
                 $"{sourceA.Name}-{sourceB.Name} does not form an edge-to-face seam after A-to-B trimming. Check the board positions and A/B direction.");
-            var jThick = V3.AxisVec(contact.NormalAxis, contact.DirSign);                         // A 指向 B 的接触法向
-            if (Math.Abs(V3.Dot(jThick, a.Geom.Ez)) > 0.5)
+            var contactNormal = V3.AxisVec(contact.NormalAxis, contact.DirSign);                  // A 指向 B 的接触法向
+            if (Math.Abs(V3.Dot(contactNormal, a.Geom.Ez)) > 0.5)
                 throw new InvalidOperationException($"{sourceA.Name} meets {sourceB.Name} with its face. A must meet every B with an edge.");
-            if (Math.Abs(V3.Dot(jThick, b.Geom.Ez)) < 0.5)
+            if (Math.Abs(V3.Dot(contactNormal, b.Geom.Ez)) < 0.5)
                 throw new InvalidOperationException($"{sourceB.Name} does not face {sourceA.Name}. Every B must receive the joint on a board face.");
-            int axA = PrincipalAxis(a.Geom.Ez);
-            int axT;
-            if (contact.AxisU == axA) axT = contact.AxisV;
-            else if (contact.AxisV == axA) axT = contact.AxisU;
+            int thickAxis = PrincipalAxis(a.Geom.Ez);
+            int jointAxis;
+            if (contact.AxisU == thickAxis) jointAxis = contact.AxisV;
+            else if (contact.AxisV == thickAxis) jointAxis = contact.AxisU;
             else throw new InvalidOperationException(
                 $"{sourceA.Name}-{sourceB.Name} has no axis-aligned finger-joint seam.");
             var bbB = sourceB.Geom.WorldBox();
             return new CustomSeam
             {
                 Board = sourceB,
-                NormalAxis = contact.NormalAxis, ThickAxis = axA, JointAxis = axT,
+                NormalAxis = contact.NormalAxis, ThickAxis = thickAxis, JointAxis = jointAxis,
                 NormalLo = bbB.Min(contact.NormalAxis), NormalHi = bbB.Max(contact.NormalAxis),
-                ThickLo = axA == contact.AxisU ? contact.ULo : contact.VLo,
-                ThickHi = axA == contact.AxisU ? contact.UHi : contact.VHi,
-                JointLo = axT == contact.AxisU ? contact.ULo : contact.VLo,
-                JointHi = axT == contact.AxisU ? contact.UHi : contact.VHi
+                ThickLo = thickAxis == contact.AxisU ? contact.ULo : contact.VLo,
+                ThickHi = thickAxis == contact.AxisU ? contact.UHi : contact.VHi,
+                JointLo = jointAxis == contact.AxisU ? contact.ULo : contact.VLo,
+                JointHi = jointAxis == contact.AxisU ? contact.UHi : contact.VHi
             };
         }
         static int PrincipalAxis(V3 v)
@@ -171,10 +171,10 @@ namespace Norroria.Gh
             {
                 var b = curve.GetBoundingBox(true);
                 if (!b.IsValid) return false;
-                double a0 = Coord(b.Min, NormalAxis), a1 = Coord(b.Max, NormalAxis);
+                double n0 = Coord(b.Min, NormalAxis), n1 = Coord(b.Max, NormalAxis);
                 double t0 = Coord(b.Min, ThickAxis), t1 = Coord(b.Max, ThickAxis);
                 double j0 = Coord(b.Min, JointAxis), j1 = Coord(b.Max, JointAxis);
-                return IntervalGap(a0, a1, NormalLo, NormalHi) <= SpatialTolerance
+                return IntervalGap(n0, n1, NormalLo, NormalHi) <= SpatialTolerance
                     && IntervalGap(t0, t1, ThickLo, ThickHi) <= SpatialTolerance
                     && j1 - j0 >= 0.5 && j0 >= JointLo - SpatialTolerance && j1 <= JointHi + SpatialTolerance;
             }

@@ -47,16 +47,16 @@ namespace Norroria.Gh
     public static readonly Bitmap Material = Make(g =>
     {
       var top = new Point[] { new Point(5, 4), new Point(18, 4), new Point(21, 7), new Point(8, 7) };
-      var left = new Point[] { new Point(4, 9), new Point(17, 9), new Point(20, 12), new Point(7, 12) };
-      var right = new Point[] { new Point(3, 14), new Point(16, 14), new Point(19, 17), new Point(6, 17) };
+      var middle = new Point[] { new Point(4, 9), new Point(17, 9), new Point(20, 12), new Point(7, 12) };
+      var bottom = new Point[] { new Point(3, 14), new Point(16, 14), new Point(19, 17), new Point(6, 17) };
       using (var b = new SolidBrush(WoodMid)) g.FillPolygon(b, top);
-      using (var b = new SolidBrush(WoodDark)) g.FillPolygon(b, left);
-      using (var b = new SolidBrush(Wood)) g.FillPolygon(b, right);
+      using (var b = new SolidBrush(WoodDark)) g.FillPolygon(b, middle);
+      using (var b = new SolidBrush(Wood)) g.FillPolygon(b, bottom);
       using (var p = new Pen(Line, 1.1f))
       {
         g.DrawPolygon(p, top);
-        g.DrawPolygon(p, left);
-        g.DrawPolygon(p, right);
+        g.DrawPolygon(p, middle);
+        g.DrawPolygon(p, bottom);
       }
       using (var dot = new SolidBrush(Color.ForestGreen))
         g.FillEllipse(dot, 16, 15, 6, 6);

@@ -147,7 +147,7 @@ namespace Norroria.Gh
                 // Every plane normal is a candidate axis; the candidate whose outer skin turns most wins.
                 sec = null;
                 RL = 0;
-                double bestTurn = -1, bbThickness = 0;
+                double bestTurn = -1, modelThickness = 0;
                 string screenErr = null;
                 foreach (var a in planeNormals)
                 {
@@ -158,12 +158,12 @@ namespace Norroria.Gh
                     if (turn > bestTurn)
                     {
                         bestTurn = turn; sec = r.outer; sourceSection = r.inner;
-                        RL = r.width; rulMin = r.coordMin; rulA = a; bbThickness = r.bbThick;
+                        RL = r.width; rulMin = r.coordMin; rulA = a; modelThickness = r.modelThick;
                     }
                 }
                 if (sec == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, screenErr ?? "cannot identify the bend axis — the two side edges must be flat and the bend single-curvature (skin need not be a cylinder; small facets / freeform faces are fine)"); return; }
 
-                if (Math.Abs(bbThickness - T) > 0.3) AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"model thickness {bbThickness:0.0} ≠ measured thickness {T:0.0} — the contract is to model at measured thickness; the unroll uses the measured value");
+                if (Math.Abs(modelThickness - T) > 0.3) AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"model thickness {modelThickness:0.0} ≠ measured thickness {T:0.0} — the contract is to model at measured thickness; the unroll uses the measured value");
             }
             else
             {
@@ -178,21 +178,21 @@ namespace Norroria.Gh
                 RL = (uLin ? isoU : isoV).GetLength();
             }
             double t = sec.GetLength();
-            double[] x = sec.DivideByCount(400, true);
-            var pt = x.Select(sec.PointAt).ToArray();
-            var tg = x.Select(tt => { var tv = sec.TangentAt(tt); tv.Unitize(); return tv; }).ToArray();
-            // wL[i] = arc length from the start to sample i; gU[i] = accumulated turn angle up to sample i
-            double[] wL = new double[401], gU = new double[401];
+            double[] sampleParams = sec.DivideByCount(400, true);
+            var pt = sampleParams.Select(sec.PointAt).ToArray();
+            var tg = sampleParams.Select(tt => { var tv = sec.TangentAt(tt); tv.Unitize(); return tv; }).ToArray();
+            // sampledLength[i] = arc length from the start to sample i; sampledTurn[i] = accumulated turn angle up to sample i
+            double[] sampledLength = new double[401], sampledTurn = new double[401];
             for (int i = 1; i <= 400; i++)
             {
-                wL[i] = wL[i - 1] + pt[i].DistanceTo(pt[i - 1]);
-                gU[i] = gU[i - 1] + Vector3d.VectorAngle(tg[i - 1], tg[i]);
+                sampledLength[i] = sampledLength[i - 1] + pt[i].DistanceTo(pt[i - 1]);
+                sampledTurn[i] = sampledTurn[i - 1] + Vector3d.VectorAngle(tg[i - 1], tg[i]);
             }
-            double th = gU[400];
+            double th = sampledTurn[400];
             double bendStart = 0, bendEnd = t;
             int bendZones = 0;
             if (th >= 0.03
-                && !TryFindSingleBendZone(sec, wL, gU, out bendStart, out bendEnd, out bendZones))
+                && !TryFindSingleBendZone(sec, sampledLength, sampledTurn, out bendStart, out bendEnd, out bendZones))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
                     $"the section contains {bendZones} separated bend zones. This build supports one continuous straight–bend–straight zone; split the panel or supply a profile with one curved run.");
@@ -204,7 +204,7 @@ namespace Norroria.Gh
                 ? sourceSection.GetLength() : Math.Max(0, t - T * th);
             double requiredInnerShorten = Math.Max(0, t - innerArc);
             var uv = new List<Line>();
-            var flatParts = new List<Curve>();
+            var kerfs3D = new List<Curve>();
             var slotProfile = tool.SlotProfile(depth);
             var slotBoundary = tool.SlotBoundaryRightToLeft(depth);
             var bentCutters = new List<Brep>();
@@ -224,13 +224,13 @@ namespace Norroria.Gh
                     ? kerfClosure : Math.Min(kerfClosure, pitchRad);
                 if (spacingAngle <= 1e-6) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "selected cutter has no usable kerf closure angle at this depth"); return; }
                 int ts, minimumTs;
-                double innerOverlap;
+                double innerGap;
                 if (modeRaw == 0)
                 {
                     minimumTs = (int)Math.Ceiling(th / spacingAngle);
                     if (hasManualCount && manualCount < minimumTs) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"manual Count {manualCount} is below the automatically calculated safe count {minimumTs}. Use N >= {minimumTs}, or disconnect Count for automatic spacing."); return; }
                     ts = hasManualCount ? manualCount : minimumTs;
-                    innerOverlap = ts * slotWidth - requiredInnerShorten;
+                    innerGap = ts * slotWidth - requiredInnerShorten;
                 }
                 else
                 {
@@ -240,7 +240,7 @@ namespace Norroria.Gh
                     int safeTs = Math.Max(1, (int)Math.Ceiling(th / kerfClosure));
                     int maxTs = (int)Math.Floor((zoneLength - minBridge) / Math.Max(slotWidth + minBridge, 1e-9));
                     if (maxTs < safeTs) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Inner seam fit has no feasible count inside the {zoneLength:0.###}mm bend zone: cutter safe limit needs at least {safeTs} kerfs, but slot mouth {slotWidth:0.###} and {minBridge:0.###}mm bridges allow at most {Math.Max(0, maxTs)}. Use a narrower cutter, reduce bridge, or increase bend length."); return; }
-                    ts = -1; innerOverlap = 0;
+                    ts = -1; innerGap = 0;
                     int closestTooFew = -1; double closestRequired = double.PositiveInfinity;
                     for (int candidate = safeTs; candidate <= maxTs; candidate++)
                     {
@@ -249,7 +249,7 @@ namespace Norroria.Gh
                         { closestTooFew = candidate; closestRequired = Math.Max(0, required); }
                         double allowed = candidate * innerTol;
                         if (required >= -1e-6 && required <= allowed + 1e-6)
-                        { ts = candidate; innerOverlap = Math.Max(0, required); break; }
+                        { ts = candidate; innerGap = Math.Max(0, required); break; }
                     }
                     if (ts < 0)
                     {
@@ -272,30 +272,30 @@ namespace Norroria.Gh
                                manualAllowed = manualCount * innerTol;
                         if (manualRequired < -1e-6) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"manual Count {manualCount} leaves {-manualRequired:0.###}mm of inner-material collision. Increase Count or disconnect it for automatic fitting."); return; }
                         if (manualRequired > manualAllowed + 1e-6) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"manual Count {manualCount} leaves {manualRequired:0.###}mm total inner opening, above the allowed {manualAllowed:0.###}mm ({innerTol:0.###}/kerf). Reduce Count, change the cutter, or use Smooth mode if an open inner seam is acceptable."); return; }
-                        ts = manualCount; innerOverlap = Math.Max(0, manualRequired);
+                        ts = manualCount; innerGap = Math.Max(0, manualRequired);
                     }
                 }
-                // kerf centers at equal turn angle; tv[i] = arc length of center i along the section
-                var tv = new double[ts];
+                // kerf centers at equal turn angle; centers[i] = arc length of center i along the section
+                var centers = new double[ts];
                 for (int i = 0; i < ts; i++)
                 {
                     double target = (i + 0.5) * th / ts;
-                    int k = Array.FindIndex(gU, v => v >= target);
+                    int k = Array.FindIndex(sampledTurn, v => v >= target);
                     if (k <= 0) k = 1;
-                    double f = (target - gU[k - 1]) / Math.Max(gU[k] - gU[k - 1], 1e-9);
-                    tv[i] = wL[k - 1] + f * (wL[k] - wL[k - 1]);
-                    double an = x[k - 1] + f * (x[k] - x[k - 1]);   // parameter on sec
-                    uv.Add(new Line(new Point3d(tv[i], 0, 0), new Point3d(tv[i], RL, 0)));
+                    double f = (target - sampledTurn[k - 1]) / Math.Max(sampledTurn[k] - sampledTurn[k - 1], 1e-9);
+                    centers[i] = sampledLength[k - 1] + f * (sampledLength[k] - sampledLength[k - 1]);
+                    double secParam = sampleParams[k - 1] + f * (sampleParams[k] - sampleParams[k - 1]);   // parameter on sec
+                    uv.Add(new Line(new Point3d(centers[i], 0, 0), new Point3d(centers[i], RL, 0)));
                     if (srf != null)
                     {
-                        flatParts.Add(srf.IsoCurve(rulDir, an));
+                        kerfs3D.Add(srf.IsoCurve(rulDir, secParam));
                     }
                     else
                     {
-                        Point3d onSection = sec.PointAt(an);
+                        Point3d onSection = sec.PointAt(secParam);
                         Point3d outerStart = onSection + rulA * (rulMin - (onSection - Point3d.Origin) * rulA);
-                        flatParts.Add(new LineCurve(outerStart, outerStart + rulA * RL));
-                        Brep cutter = MakeBentKerfCutter(brep, outerStart, sec.TangentAt(an), rulA, RL, slotBoundary, skin, T, 0.01);
+                        kerfs3D.Add(new LineCurve(outerStart, outerStart + rulA * RL));
+                        Brep cutter = MakeBentKerfCutter(brep, outerStart, sec.TangentAt(secParam), rulA, RL, slotBoundary, skin, T, 0.01);
                         if (cutter != null) bentCutters.Add(cutter);
                     }
                 }
@@ -303,8 +303,8 @@ namespace Norroria.Gh
                 // from the bend-zone ends to the outer edge of the first/last kerf.
                 double minLongit = double.PositiveInfinity;
                 for (int v = 1; v < ts; v++)
-                    minLongit = Math.Min(minLongit, tv[v] - tv[v - 1] - slotWidth);
-                double endLeft = tv[0] - slotWidth / 2 - bendStart, endRight = bendEnd - tv[ts - 1] - slotWidth / 2;
+                    minLongit = Math.Min(minLongit, centers[v] - centers[v - 1] - slotWidth);
+                double endLeft = centers[0] - slotWidth / 2 - bendStart, endRight = bendEnd - centers[ts - 1] - slotWidth / 2;
                 double endMin = Math.Min(endLeft, endRight);
                 double minBridgeAchieved = Math.Min(minLongit, endMin);
                 string bridgeText = double.IsPositiveInfinity(minLongit) ? "n/a" : minLongit.ToString("0.0");
@@ -315,11 +315,11 @@ namespace Norroria.Gh
                              + $"slot mouth {slotWidth:0.###}  depth {depth:0.0}  skin {skin:0.0}  bridge between {bridgeText} / bend ends {endLeft:0.0}/{endRight:0.0} (required ≥{minBridge:0.0})  full unroll {t:0.0}×{RL:0.0}";
                 double remInner = t - ts * slotWidth;
                 string innerSource = hasInnerArc ? "measured solid inner skin" : "surface estimate (Louter - T x turn)";
-                string gapText = innerOverlap >= 0
-                    ? $"remaining open seam {innerOverlap:0.###}mm" : $"material overlap required {-innerOverlap:0.###}mm";
-                double allowedInnerOverlap = ts * innerTol;
+                string gapText = innerGap >= 0
+                    ? $"remaining open seam {innerGap:0.###}mm" : $"material overlap required {-innerGap:0.###}mm";
+                double allowedInnerGap = ts * innerTol;
                 report += $"\ninner arc target {innerArc:0.###} ({innerSource}); required shortening {requiredInnerShorten:0.###}; after-cut inner material {remInner:0.###}; {gapText}";
-                if (modeRaw == 1) report += $"; allowed inner gap <= {allowedInnerOverlap:0.###}mm ({innerTol:0.###}/kerf)";
+                if (modeRaw == 1) report += $"; allowed inner gap <= {allowedInnerGap:0.###}mm ({innerTol:0.###}/kerf)";
                 if (minBridgeAchieved < minBridge)
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
                         $"kerf pattern infeasible inside the curved zone: smallest bridge {minBridgeAchieved:0.00}mm < required {minBridge:0.00}mm (mouth {slotWidth:0.00}mm). " +
@@ -330,18 +330,18 @@ namespace Norroria.Gh
             if (!_flatRowStarted) { _flatNextX = bb.Min.X + 1000; _flatRowY = bb.Min.Y + 1000; _flatRowStarted = true; }
             var flatMove = new Vector3d(_flatNextX, _flatRowY, 0);
             _flatNextX += t + 20;
-            var flatLine = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(t, 0, 0), new Point3d(t, RL, 0), new Point3d(0, RL, 0), new Point3d(0, 0, 0) });
-            flatLine.Translate(flatMove);
-            var flatLines = uv.Select(l => new Line(l.From + flatMove, l.To + flatMove)).ToList();
+            var flatOutline = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(t, 0, 0), new Point3d(t, RL, 0), new Point3d(0, RL, 0), new Point3d(0, 0, 0) });
+            flatOutline.Translate(flatMove);
+            var flatKerfs = uv.Select(l => new Line(l.From + flatMove, l.To + flatMove)).ToList();
             report += $"\nflat preview at World XY Z=0; base X {flatMove.X:0.###}, Y {flatMove.Y:0.###}; panels in this component form a row with 20 mm spacing";
 
             report += $"\nDRY BENDING BASIS: every length above is dry-fit geometry. " +
                       $"If you soak the panel in hot water to bend it, plywood can take up water and swell, so the developed arc length " +
                       $"and the tenon positions can end up longer than these figures. No wet-bending compensation is calculated here - measure your own soaked material and adjust.";
-            DA.SetData(0, flatLine);
-            DA.SetDataList(1, flatLines);
+            DA.SetData(0, flatOutline);
+            DA.SetDataList(1, flatKerfs);
             DA.SetData(2, depth);
-            DA.SetDataList(3, flatParts);
+            DA.SetDataList(3, kerfs3D);
             DA.SetData(4, report);
             DA.SetData(5, slotProfile);
             var startEdge = CutEdgeAtSection(sec, false);
@@ -403,19 +403,19 @@ namespace Norroria.Gh
                 DA.SetData(7, keptMaterial);
             }
 
-            var flatSrfPt = new List<Point3d> { new Point3d(0, 0, 0), new Point3d(t, 0, 0), new Point3d(t, 0, T) };
+            var flatProfilePts = new List<Point3d> { new Point3d(0, 0, 0), new Point3d(t, 0, 0), new Point3d(t, 0, T) };
             // Top profile, right to left: one slot boundary at each kerf x-coordinate.
             foreach (double fromX in uv.Select(l => l.FromX).OrderByDescending(v => v))
                 foreach (var q in slotBoundary)
-                    flatSrfPt.Add(new Point3d(fromX + q.X, 0, skin + q.Z));
-            flatSrfPt.Add(new Point3d(0, 0, T));
-            flatSrfPt.Add(new Point3d(0, 0, 0));
-            var flatSrf = Extrusion.Create(new PolylineCurve(flatSrfPt), RL, true)?.ToBrep(true);
-            if (flatSrf != null)
+                    flatProfilePts.Add(new Point3d(fromX + q.X, 0, skin + q.Z));
+            flatProfilePts.Add(new Point3d(0, 0, T));
+            flatProfilePts.Add(new Point3d(0, 0, 0));
+            var flatSolid = Extrusion.Create(new PolylineCurve(flatProfilePts), RL, true)?.ToBrep(true);
+            if (flatSolid != null)
             {
-                if (flatSrf.GetBoundingBox(true).Min.Y < -0.01) flatSrf.Translate(0, RL, 0);
-                flatSrf.Translate(flatMove);
-                DA.SetData(6, flatSrf);
+                if (flatSolid.GetBoundingBox(true).Min.Y < -0.01) flatSolid.Translate(0, RL, 0);
+                flatSolid.Translate(flatMove);
+                DA.SetData(6, flatSolid);
             }
             else AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "flat solid extrusion failed — curve outputs still usable");
 
@@ -450,7 +450,7 @@ namespace Norroria.Gh
 
             // Sections the solid perpendicular to the axis and splits the profile into
             // the two end faces, the outer skin (longer chain) and the inner skin.
-            (Curve outer, Curve inner, double width, double coordMin, double bbThick, string err) ProfileAlong(Vector3d axis)
+            (Curve outer, Curve inner, double width, double coordMin, double modelThick, string err) ProfileAlong(Vector3d axis)
             {
                 var box = brep.GetBoundingBox(true);
                 Intersection.BrepPlane(brep, new Plane(box.Center, axis), 0.01, out Curve[] cuts, out Point3d[] _);

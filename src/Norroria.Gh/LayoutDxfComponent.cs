@@ -99,14 +99,14 @@ namespace Norroria.Gh
         {
             var incoming = new List<object>();
             var solidIn = new List<Brep>();
-            double sw = 2440, sh = 1220, gap = 10, margin = 10, bladeDia = 2.0, bitDia = 4.0;
+            double sw = 2440, sh = 1220, gap = 10, margin = 10, engraveMax = 2.0, bitDia = 4.0;
             string path = ""; bool doWrite = false, nest = true, cutOn = false, split = true;
             int orientation = 0;
             DA.GetDataList(0, incoming);
             DA.GetData(1, ref sw); DA.GetData(2, ref sh); DA.GetData(3, ref gap); DA.GetData(4, ref margin);
             DA.GetData(5, ref path); DA.GetData(6, ref doWrite);
             DA.GetDataList(7, solidIn);
-            DA.GetData(8, ref bladeDia);
+            DA.GetData(8, ref engraveMax);
             DA.GetData(9, ref nest);
             DA.GetData(10, ref cutOn);
             DA.GetData(11, ref bitDia);
@@ -166,12 +166,12 @@ namespace Norroria.Gh
             if (parts.Count > 0)
             {
                 var df = Dxf.BuildParts(parts, log);
-                var cutters = Dxf.CutterProblems(df);
-                if (cutters.Count > 0)
+                var cutterProblems = Dxf.CutterProblems(df);
+                if (cutterProblems.Count > 0)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
                         "The cutter behind these machining layers is not known, so nothing was written or baked:\n  "
-                      + string.Join("\n  ", cutters));
+                      + string.Join("\n  ", cutterProblems));
                     return;
                 }
                 FlipNote(df, log);
@@ -179,7 +179,7 @@ namespace Norroria.Gh
                 log.Add("[Direction] " + Dxf.OrientationPolicyName(orientation));
                 var groups = Dxf.PackByStock(df, sw, sh, gap, margin, log, nest, 3.0, orientation);
                 var sheets = groups.SelectMany(g => g.Sheets).ToList();
-                var sheetThk = groups.SelectMany(g => g.Sheets.Select(_ => g)).ToList();
+                var sheetStock = groups.SelectMany(g => g.Sheets.Select(_ => g)).ToList();
                 nSheets = sheets.Count;
                 WarnUnplaced(df, sheets);
                 nFromParts = df.Count;
@@ -211,7 +211,7 @@ namespace Norroria.Gh
                         for (int si = 0; si < sheets.Count; si++)
                         {
                             var suffix = sheets.Count == 1 ? "" : $"_S{si + 1}";
-                            if (groups.Count > 1) suffix = suffix + "_" + StockTag(sheetThk[si]);
+                            if (groups.Count > 1) suffix = suffix + "_" + StockTag(sheetStock[si]);
                             written.AddRange(WriteSheet(sheets[si], sw, sh, stem, suffix, split, bitDia));
                         }
                         log.Add($"[DXF] wrote {written.Count} file(s)" + (split ? " — " + OpOrderNote : ""));
@@ -237,7 +237,7 @@ namespace Norroria.Gh
                 var solids = new List<Dxf.SolidShape>();
                 for (int si = 0; si < solidIn.Count; si++)
                     solids.Add(PanelShape.Extract(solidIn[si], $"Panel{nFromParts + si + 1}",
-                        tol, ChordTol, bladeDia, extractLog));
+                        tol, ChordTol, engraveMax, extractLog));
 
                 log.Add($"── Hand-modeled panels: {solidIn.Count} solid(s), read as real shapes ──");
                 var df = Dxf.BuildSolidParts(solids, log, nFromParts);
@@ -279,9 +279,9 @@ namespace Norroria.Gh
                         foreach (var g in groups)
                             for (int si = 0; si < g.Sheets.Count; si++)
                             {
-                                var out1 = WriteSheet(g.Sheets[si], sw, sh, stem, $"_T{g.Thickness:0.#}_S{si + 1}", split, bitDia);
-                                written.AddRange(out1);
-                                files += out1.Count;
+                                var sheetFiles = WriteSheet(g.Sheets[si], sw, sh, stem, $"_T{g.Thickness:0.#}_S{si + 1}", split, bitDia);
+                                written.AddRange(sheetFiles);
+                                files += sheetFiles.Count;
                             }
                         log.Add($"[DXF] wrote {files} file(s) for the hand-modeled panels (thickness × sheet" + (split ? " × operation) — " + OpOrderNote : ")"));
                     }

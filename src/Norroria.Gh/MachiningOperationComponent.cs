@@ -106,7 +106,7 @@ namespace Norroria.Gh
       }
 
       report.Add(parts.Count+" part(s) through, "+machined.Count+" machined.");
-      DA.SetDataList(0,result.Select(x=>(object)new GH_ObjectWrapper(x)));
+      DA.SetDataList(0,result.Select(x=>new GH_ObjectWrapper(x)));
       DA.SetDataList(1,report);
     }
 

@@ -58,21 +58,21 @@ namespace Norroria.Gh
         public static Dxf.SolidShape Extract(Brep raw, string name, double tol, double chordTol,
                                              double engraveMax, List<string> notes)
         {
-            var n = new PanelState { notes = notes, name = name };
+            var state = new PanelState { notes = notes, name = name };
             var b = raw.GetBoundingBox(true);
-            n.dim = new[] { b.Max.X - b.Min.X, b.Max.Y - b.Min.Y, b.Max.Z - b.Min.Z };
+            state.dim = new[] { b.Max.X - b.Min.X, b.Max.Y - b.Min.Y, b.Max.Z - b.Min.Z };
             // thickness axis = the shortest envelope side; the outline lives on the other two
-            n.ta = n.dim[0] <= n.dim[1] && n.dim[0] <= n.dim[2] ? 0 : (n.dim[1] <= n.dim[2] ? 1 : 2);
-            int oe = (n.ta == 0) ? 1 : 0;
-            n.shape = new Dxf.SolidShape { Name = n.name, Thickness = n.dim[n.ta] };
-            n.shape.HasUp = true;
-            n.shape.UpY = n.ta == 2 ? 0 : 1;
+            state.ta = state.dim[0] <= state.dim[1] && state.dim[0] <= state.dim[2] ? 0 : (state.dim[1] <= state.dim[2] ? 1 : 2);
+            int e1Axis = (state.ta == 0) ? 1 : 0;
+            state.shape = new Dxf.SolidShape { Name = state.name, Thickness = state.dim[state.ta] };
+            state.shape.HasUp = true;
+            state.shape.UpY = state.ta == 2 ? 0 : 1;
             var dup = raw.DuplicateBrep();
-            if (dup == null || !dup.IsSolid) return n.Rh("not a closed solid");
+            if (dup == null || !dup.IsSolid) return state.RectFallback("not a closed solid");
             dup.MergeCoplanarFaces(0.001);
             if (dup.SolidOrientation == BrepSolidOrientation.Inward) dup.Flip();
             var sb = dup.GetBoundingBox(true);
-            double yMin = C(sb.Min, n.ta), yMax = C(sb.Max, n.ta);
+            double yMin = C(sb.Min, state.ta), yMax = C(sb.Max, state.ta);
             var sides = new List<(BrepFace f, int dir, double yP)>();
             var curvedFaces = new List<BrepFace>();
             int curveRejects = 0;
@@ -81,14 +81,14 @@ namespace Norroria.Gh
                 if (f.TryGetPlane(out Plane pl, 0.01))
                 {
                     var nrm = f.OrientationIsReversed ? -pl.Normal : pl.Normal;
-                    int onA = AxisOf(nrm);
-                    if (onA == n.ta) sides.Add((f, Math.Sign(C(nrm, n.ta)), C(pl.Origin, n.ta)));
-                    else if (onA < 0) curvedFaces.Add(f);
+                    int nrmAxis = AxisOf(nrm);
+                    if (nrmAxis == state.ta) sides.Add((f, Math.Sign(C(nrm, state.ta)), C(pl.Origin, state.ta)));
+                    else if (nrmAxis < 0) curvedFaces.Add(f);
                 }
-                else if (!IsThicknessWall(f, n.ta)) curveRejects++;   // a curved face that is not a wall through the board
+                else if (!IsThicknessWall(f, state.ta)) curveRejects++;   // a curved face that is not a wall through the board
             }
             if (sides.Count == 0)
-                return n.Rh("no planar face perpendicular to the thickness (board rotated off-axis, or a bent board — unroll it with [KerfBend] first)");
+                return state.RectFallback("no planar face perpendicular to the thickness (board rotated off-axis, or a bent board — unroll it with [KerfBend] first)");
 
             // Choose the machinable side: prefer the side with the larger blind-pocket area. Equal areas:
             // the side with more faces, otherwise the front.
@@ -99,46 +99,46 @@ namespace Norroria.Gh
                 bool back = dir < 0 && yP > yMin + SkinTol;                 // flipped upside down
                 if (!front && !back) continue;                              // the skin faces
                 var fb = f.GetBoundingBox(true);
-                double fa = (n.ta != 0 ? fb.Max.X - fb.Min.X : fb.Max.Y - fb.Min.Y)
-                          * (n.ta != 2 ? fb.Max.Z - fb.Min.Z : fb.Max.Y - fb.Min.Y);
+                double fa = (state.ta != 0 ? fb.Max.X - fb.Min.X : fb.Max.Y - fb.Min.Y)
+                          * (state.ta != 2 ? fb.Max.Z - fb.Min.Z : fb.Max.Y - fb.Min.Y);
                 if (front) { fFront++; aFront += fa; } else { fBack++; aBack += fa; }
             }
             int d = (aBack > aFront + 1e-6) || (Math.Abs(aBack - aFront) <= 1e-6 && fBack > fFront) ? -1 : 1;
             if (fFront > 0 && fBack > 0)
-                notes.Add($"{n.name}: blind machining on both faces ({fFront} front / {aFront:0}mm² vs {fBack} back / {aBack:0}mm²) — " +
+                notes.Add($"{state.name}: blind machining on both faces ({fFront} front / {aFront:0}mm² vs {fBack} back / {aBack:0}mm²) — " +
                           $"drawn from the {(d > 0 ? "front" : "back")} face (the bigger blind area faces up), the other side needs a second setup");
             double sW = (d > 0) ? yMax : yMin, sF = (d > 0) ? yMin : yMax;   // working side and far side
             double h = d * sW;
-            n.shape.Mirrored = d < 0;
-            var a1 = AxV(n.ta) * d;                                          // pointing out of the working side
-            n.e1 = AxV(oe);
-            n.e2 = Vector3d.CrossProduct(a1, n.e1);
-            n.org = sb.Min;
+            state.shape.Mirrored = d < 0;
+            var a1 = AxV(state.ta) * d;                                      // pointing out of the working side
+            state.e1 = AxV(e1Axis);
+            state.e2 = Vector3d.CrossProduct(a1, state.e1);
+            state.org = sb.Min;
 
-            double farDepth = Math.Min(0.5, Math.Max(SkinTol, n.dim[n.ta] * SkinTol));
-            n.farLoops = SectionLoops(dup, n.ta, sF + d * farDepth, tol, chordTol, n.To2);
-            if (n.farLoops.Count == 0) return n.Rh("the section came back empty (broken or self-intersecting solid?)");
+            double sectionInset = Math.Min(0.5, Math.Max(SkinTol, state.dim[state.ta] * SkinTol));
+            state.farLoops = SectionLoops(dup, state.ta, sF + d * sectionInset, tol, chordTol, state.To2);
+            if (state.farLoops.Count == 0) return state.RectFallback("the section came back empty (broken or self-intersecting solid?)");
 
-            var midLoops = SectionLoops(dup, n.ta, sW - d * farDepth, tol, chordTol, n.To2);
-            n.farLoops.Sort((p, q) => Area(q).CompareTo(Area(p)));
-            midLoops.Sort((p, q) => Area(q).CompareTo(Area(p)));
-            var farLoop = n.farLoops[0];
-            var midLoop = midLoops.Count > 0 ? midLoops[0] : null;
-            double farArea = Area(farLoop), midArea = midLoop == null ? 0 : Area(midLoop);
+            var workLoops = SectionLoops(dup, state.ta, sW - d * sectionInset, tol, chordTol, state.To2);
+            state.farLoops.Sort((p, q) => Area(q).CompareTo(Area(p)));
+            workLoops.Sort((p, q) => Area(q).CompareTo(Area(p)));
+            var farLoop = state.farLoops[0];
+            var workLoop = workLoops.Count > 0 ? workLoops[0] : null;
+            double farArea = Area(farLoop), workArea = workLoop == null ? 0 : Area(workLoop);
             // the larger of the two footprints is the outer contour
-            n.shape.Outline = (midLoop != null && midArea > farArea) ? midLoop : farLoop;
-            if (midLoop != null && Math.Abs(midArea - farArea) > SkinTol * Math.Max(midArea, farArea))
-                notes.Add($"{n.name}: the two faces have different footprints (rabbet / step / groove running off the edge?) — " +
-                          $"outer contour taken from the {(midArea > farArea ? "machining" : "far")} face, the difference comes off as a pocket");
+            state.shape.Outline = (workLoop != null && workArea > farArea) ? workLoop : farLoop;
+            if (workLoop != null && Math.Abs(workArea - farArea) > SkinTol * Math.Max(workArea, farArea))
+                notes.Add($"{state.name}: the two faces have different footprints (rabbet / step / groove running off the edge?) — " +
+                          $"outer contour taken from the {(workArea > farArea ? "machining" : "far")} face, the difference comes off as a pocket");
 
             // inner loops of the far section: those that also show in the working-side section go right through
-            int farDeadP = 0;
-            for (int i = 1; i < n.farLoops.Count; i++)
+            int farOnly = 0;
+            for (int i = 1; i < state.farLoops.Count; i++)
             {
-                if (midLoops.Skip(1).Any(m => SameOpening(m, n.farLoops[i]))) n.shape.Through.Add(n.farLoops[i]);
-                else farDeadP++;                                       // reaches the back face only
+                if (workLoops.Skip(1).Any(m => SameOpening(m, state.farLoops[i]))) state.shape.Through.Add(state.farLoops[i]);
+                else farOnly++;                                        // reaches the back face only
             }
-            if (farDeadP > 0) notes.Add($"{n.name}: {farDeadP} opening(s) reach the back face only — not drawn "
+            if (farOnly > 0) notes.Add($"{state.name}: {farOnly} opening(s) reach the back face only — not drawn "
                 + "(they are machined in a second setup from the other side)");
 
             // ---- recessed planar faces: pockets and engraves (measured from the WORKING side)
@@ -147,48 +147,48 @@ namespace Norroria.Gh
             {
                 if (dir != d) continue;
                 double depth = h - d * yP;
-                if (depth <= SkinTol || depth >= n.dim[n.ta] - SkinTol) continue;   // the skin faces
+                if (depth <= SkinTol || depth >= state.dim[state.ta] - SkinTol) continue;   // the skin faces
                 foreach (var l in f.Loops)
                 {
                     if (l.LoopType != BrepLoopType.Outer) { inner++; continue; }
-                    var nc = ToLoop(l.To3dCurve(), n.To2, tol, chordTol);
+                    var nc = ToLoop(l.To3dCurve(), state.To2, tol, chordTol);
                     if (nc == null) continue;
-                    if (depth <= engraveMax) n.shape.Engraves.Add((depth, nc));
-                    else n.shape.Pockets.Add((depth, nc));
+                    if (depth <= engraveMax) state.shape.Engraves.Add((depth, nc));
+                    else state.shape.Pockets.Add((depth, nc));
                 }
             }
-            if (inner > 0) notes.Add($"{n.name}: {inner} island(s) inside pockets — the pocket outline is drawn, the island is not (mill it by hand or split the pocket)");
+            if (inner > 0) notes.Add($"{state.name}: {inner} island(s) inside pockets — the pocket outline is drawn, the island is not (mill it by hand or split the pocket)");
 
             int steep = 0;
             foreach (var f in curvedFaces)
             {
                 var fb = f.GetBoundingBox(true);
                 // depth measured to the WORKING side
-                double pt = Math.Min(d * C(fb.Min, n.ta), d * C(fb.Max, n.ta));
-                double tFar = Math.Max(d * C(fb.Min, n.ta), d * C(fb.Max, n.ta));
-                double depth = h - pt;
+                double tNear = Math.Min(d * C(fb.Min, state.ta), d * C(fb.Max, state.ta));
+                double tFar = Math.Max(d * C(fb.Min, state.ta), d * C(fb.Max, state.ta));
+                double depth = h - tNear;
                 bool offFace = tFar < h - SkinTol;     // the patch does not reach the working skin
                 if (offFace || depth > engraveMax + SkinTol) { steep++; continue; }
                 // a slightly slanted shallow patch becomes a planar engrave; outline kept
                 var el = f.Loops.FirstOrDefault(l => l.LoopType == BrepLoopType.Outer);
-                var nc = el == null ? null : ToLoop(el.To3dCurve(), n.To2, tol, chordTol);
-                if (nc != null) n.shape.Engraves.Add((Math.Max(SkinTol, depth), nc));
+                var nc = el == null ? null : ToLoop(el.To3dCurve(), state.To2, tol, chordTol);
+                if (nc != null) state.shape.Engraves.Add((Math.Max(SkinTol, depth), nc));
             }
-            if (steep > 0) notes.Add($"{n.name}: {steep} slanted face(s) that are not shallow engraving — not drawn (chamfered edge? angled cut? check this one by hand)");
-            if (curveRejects > 0) notes.Add($"{n.name}: {curveRejects} curved face(s) — not drawn (edge round-over is harmless; a curved carving or a bent board is not: unroll a bent board with [KerfBend])");
-            return n.shape;
+            if (steep > 0) notes.Add($"{state.name}: {steep} slanted face(s) that are not shallow engraving — not drawn (chamfered edge? angled cut? check this one by hand)");
+            if (curveRejects > 0) notes.Add($"{state.name}: {curveRejects} curved face(s) — not drawn (edge round-over is harmless; a curved carving or a bent board is not: unroll a bent board with [KerfBend])");
+            return state.shape;
         }
 
         /// <summary>A non-planar face whose normal stays square to the thickness axis at every sample
         /// point: a wall running through the thickness (a curved edge), not a carving.</summary>
         private static bool IsThicknessWall(BrepFace f, int ta)
         {
-            var tI = f.Domain(0); var tV = f.Domain(1);
+            var tU = f.Domain(0); var tV = f.Domain(1);
             for (int i = 0; i <= 2; i++)
             {
                 for (int j = 0; j <= 2; j++)
                 {
-                    var nrm = f.NormalAt(tI.ParameterAt(i / 2.0), tV.ParameterAt(j / 2.0));
+                    var nrm = f.NormalAt(tU.ParameterAt(i / 2.0), tV.ParameterAt(j / 2.0));
                     if (Math.Abs(C(nrm, ta)) > WallTol) return false;
                 }
             }
@@ -202,7 +202,7 @@ namespace Norroria.Gh
         {
             var res = new List<Dxf.Loop2>();
             Point3d pt = (ta == 1) ? new Point3d(0, c, 0) : ((ta == 0) ? new Point3d(c, 0, 0) : new Point3d(0, 0, c));
-            if (!Rhino.Geometry.Intersect.Intersection.BrepPlane(b, new Plane(pt, AxV(ta)), tol,
+            if (!Intersection.BrepPlane(b, new Plane(pt, AxV(ta)), tol,
                     out Curve[] cs, out Point3d[] _) || cs == null || cs.Length == 0) return res;
             foreach (var joined in Curve.JoinCurves(cs, tol) ?? cs)
             {
@@ -359,14 +359,14 @@ namespace Norroria.Gh
             }
             // relief ears: Dxf.EarCutOn gives the cutter path from the ear to the corner
             int stuck = 0;
-            foreach (var cG in p.Circles.Where(q => q.IsEar).ToList())
+            foreach (var ear in p.Circles.Where(q => q.IsEar).ToList())
             {
-                var e = Dxf.EarCutOn(cG, r);
+                var e = Dxf.EarCutOn(ear, r);
                 if (e == null) { stuck++; continue; }
                 var (arc, corner) = e.Value;
-                p.Plines.Add(new Dxf.Pline { Layer = cG.Layer + CutOnSuffix, Open = true,
+                p.Plines.Add(new Dxf.Pline { Layer = ear.Layer + CutOnSuffix, Open = true,
                     Pts = new List<(double, double)> { (arc.Item1, arc.Item2), (corner.Item1, corner.Item2) } });
-                p.Circles.Remove(cG);
+                p.Circles.Remove(ear);
                 n++;
             }
             if (stuck > 0) notes.Add($"{p.Name}: {stuck} relief ear(s) are not bigger than the Ø{r * 2:0.#} bit — left as circles, that corner cannot be relieved with this bit (smaller bit, or a bigger ear)");
@@ -444,7 +444,7 @@ namespace Norroria.Gh
             public List<Dxf.Loop2> farLoops;
 
             /// <summary>Falls back to the bounding rectangle, with a note saying why.</summary>
-            internal Dxf.SolidShape Rh(string why)
+            internal Dxf.SolidShape RectFallback(string why)
             {
                 notes.Add(name + ": " + why + " — fell back to the bounding rectangle, material over-estimated and no features drawn");
                 shape.Fallback = true;

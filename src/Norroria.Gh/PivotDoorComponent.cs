@@ -103,8 +103,8 @@ namespace Norroria.Gh
             }
 
             var dg = door.Geom;
-            double dept = dg.T;
-            if (dept <= 0)
+            double doorT = dg.T;
+            if (doorT <= 0)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "The door has no thickness."); return;
             }
@@ -112,13 +112,13 @@ namespace Norroria.Gh
             if (hasMax)
             {
                 // The tab's width against the door thickness sets how far it may open.
-                double limit = PivotSweep.StopLimitDegrees(pw, dept);
+                double limit = PivotSweep.StopLimitDegrees(pw, doorT);
                 if (double.IsNaN(maxRead) || double.IsInfinity(maxRead) ||
                     maxRead <= 0 || maxRead >= limit)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
                         $"Max Angle must be greater than 0 and less than {limit:0.###} degrees " +
-                        $"for this {pw:0.###} x {dept:0.###} mm tab; beyond that there is no room " +
+                        $"for this {pw:0.###} x {doorT:0.###} mm tab; beyond that there is no room " +
                         $"left for the stop teeth between the 0° and Max Angle positions.");
                     return;
                 }
@@ -151,17 +151,17 @@ namespace Norroria.Gh
 
             // While it turns, the tenon sweeps a circle as wide as its own
             // diagonal; the hole has to clear that plus the running clearance.
-            double circum = Math.Sqrt(pw * pw + dept * dept);
-            if (!hasMax && dia < circum + clear)
+            double sweepDia = Math.Sqrt(pw * pw + doorT * doorT);
+            if (!hasMax && dia < sweepDia + clear)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
-                    $"Hole Diameter {dia:0.###} mm is too small: a {pw:0.###} x {dept:0.###} mm pivot tenon " +
-                    $"sweeps D{circum:0.###} mm as it turns, so with {clear:0.###} mm clearance the hole needs at " +
-                    $"least D{circum + clear:0.###} mm. The door would bind.");
+                    $"Hole Diameter {dia:0.###} mm is too small: a {pw:0.###} x {doorT:0.###} mm pivot tenon " +
+                    $"sweeps D{sweepDia:0.###} mm as it turns, so with {clear:0.###} mm clearance the hole needs at " +
+                    $"least D{sweepDia + clear:0.###} mm. The door would bind.");
                 return;
             }
 
-            var outJ = new List<IGH_Goo>();
+            var joints = new List<IGH_Goo>();
             var report = new List<string>();
 
             var seams = new[] { (eTop, top, "top"), (eBottom, bottom, "bottom") };
@@ -194,7 +194,7 @@ namespace Norroria.Gh
                     return;
                 }
 
-                outJ.Add(JointData.Wrap(new PivotDoorRule
+                joints.Add(JointData.Wrap(new PivotDoorRule
                 {
                     Name = $"{door.Name}-pivot-{end}-{host.Name}",
                     PanelA = door.Key, PanelB = host.Key,
@@ -221,18 +221,18 @@ namespace Norroria.Gh
             if (hasMax)
             {
                 report.Add($"Limited pivot 0–{maxRead:0.###} deg about Pivot Axis: a closed stop and an identical " +
-                    $"Max Angle stop, each two faces on the tab's opposite longer faces {Math.Min(pw, dept) / 2:0.###} mm " +
+                    $"Max Angle stop, each two faces on the tab's opposite longer faces {Math.Min(pw, doorT) / 2:0.###} mm " +
                     $"from the axis, so the tab cannot slide sideways past either. The running arcs have {clear / 2:0.###} mm radial clearance; " +
                     $"the stop faces keep contact at 0 and Max Angle. Hole Diameter is unused. Door height comes " +
                     "from the input board, not a hole floor.");
             }
             else
             {
-                report.Add($"Pivot tenon sweeps D{circum:0.###} mm inside a D{dia:0.###} mm hole " +
-                    $"({dia - circum:0.###} mm total clearance). Coaxiality error {drift:0.####} mm.");
+                report.Add($"Pivot tenon sweeps D{sweepDia:0.###} mm inside a D{dia:0.###} mm hole " +
+                    $"({dia - sweepDia:0.###} mm total clearance). Coaxiality error {drift:0.####} mm.");
             }
 
-            DA.SetDataList(0, outJ);
+            DA.SetDataList(0, joints);
             DA.SetData(1, new Line(anchors[0], anchors[1]));
             DA.SetDataList(2, report);
         }
@@ -250,7 +250,7 @@ namespace Norroria.Gh
                 (box.MinZ + box.MaxZ) / 2);
             var (zMin, zMax) = g.ZRange();
             double zc = (zMin + zMax) / 2;
-            var outward = new[]
+            var edgeMids = new[]
             {
                 g.LocalToWorld(g.L / 2, 0, zc),
                 g.LocalToWorld(g.L, g.W / 2, zc),
@@ -261,7 +261,7 @@ namespace Norroria.Gh
             double bestD = double.MaxValue;
             for (int i = 0; i < 4; i++)
             {
-                var d = outward[i] - centre;
+                var d = edgeMids[i] - centre;
                 double dd = V3.Dot(d, d);
                 if (dd < bestD) { bestD = dd; best = i; }
             }

@@ -49,23 +49,23 @@ namespace Norroria.Gh
                 RootDogboneRadius = st.Tool.DogboneRadius,
             });
 
-            Dxf.Loop2 bind = null;
+            Dxf.Loop2 opening = null;
             if (MaxAngle != null)
             {
                 var sweep = PivotSweep.Opening(PivotWidth, door.Geom.T, MaxAngle.Value, Clearance);
-                var divider = Conv.Vc(DoorEdgeIndex == 0 || DoorEdgeIndex == 2
+                var edgeDir = Conv.Vc(DoorEdgeIndex == 0 || DoorEdgeIndex == 2
                     ? door.Geom.Ex : door.Geom.Ey);
-                var from = new Rhino.Geometry.Plane(Conv.Pt(Anchor), divider,
-                    Rhino.Geometry.Vector3d.CrossProduct(AxisDirection, divider));
+                var pivotPlane = new Rhino.Geometry.Plane(Conv.Pt(Anchor), edgeDir,
+                    Rhino.Geometry.Vector3d.CrossProduct(AxisDirection, edgeDir));
                 sweep.Transform(Rhino.Geometry.Transform.PlaneToPlane(
-                    Rhino.Geometry.Plane.WorldXY, from));
+                    Rhino.Geometry.Plane.WorldXY, pivotPlane));
 
-                bind = PanelShape.ToLoop(sweep, p =>
+                opening = PanelShape.ToLoop(sweep, p =>
                 {
                     var l = host.Geom.WorldToLocal(new V3(p.X, p.Y, p.Z));
                     return (l.Item1, l.Item2);
                 }, 0.001, 0.01);
-                if (bind == null)
+                if (opening == null)
                     throw new InvalidOperationException(
                         "Could not represent the limited pivot opening.");
             }
@@ -78,13 +78,13 @@ namespace Norroria.Gh
                 Diameter = HoleDiameter,
                 Depth = HoleDepth >= host.Geom.T ? 0 : HoleDepth,
                 Face = HoleFace,
-                Contour = bind,
+                Contour = opening,
             });
 
             st.Log.Add(
                 $"[{Name}] pivot {EndLabel}: {door.Name} tenon {PivotWidth:0.###} x {PivotLength:0.###} mm " +
                 $"on edge {DoorEdgeIndex} @ {PositionOnEdge:0.###}; {host.Name} pivot hole " +
-                (bind == null ? $"D{HoleDiameter:0.###}" : $"limited 0–{MaxAngle:0.###} deg, two two-face stops") + " " +
+                (opening == null ? $"D{HoleDiameter:0.###}" : $"limited 0–{MaxAngle:0.###} deg, two two-face stops") + " " +
                 $"{(HoleDepth >= host.Geom.T ? "through" : $"x {HoleDepth:0.###} deep")} " +
                 $"at ({HoleX:0.###}, {HoleY:0.###}).");
         }

@@ -80,7 +80,7 @@ namespace Norroria.Gh
             var outs = new List<Brep>();
             var reports = new List<string>();
             var bad = new List<Point3d>();          // 失败/跳过的耳朵位置 — Grasshopper 里连 Point 预览能直接看到哪块耳朵没加工
-            var all = Rhino.Geometry.BoundingBox.Empty;
+            var all = BoundingBox.Empty;
             foreach (var b in breps) all.Union(b.GetBoundingBox(false));
             var off = new Vector3d(-Math.Round(all.Center.X), -Math.Round(all.Center.Y), -Math.Round(all.Center.Z));
             bool moved = off.Length > 1000;
@@ -91,22 +91,22 @@ namespace Norroria.Gh
                 if (moved) B.Translate(off);
                 if (!B.IsSolid) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Board {outs.Count + 1} is not a closed solid"); outs.Add(B); continue; }
                 if (B.SolidOrientation == BrepSolidOrientation.Inward) B.Flip();
-                var corners = new List<(Point3d P, Vector3d cx, int cax, double vMin, double vMax, Point3d bc, double outerR)>();
+                var corners = new List<(Point3d P, Vector3d bisector, int cax, double vMin, double vMax, Point3d bc, double outerR)>();
                 int ambig = 0;
                 var used = new HashSet<int>();
                 foreach (var f in B.Faces)
                 {
                     if (used.Contains(f.FaceIndex)) continue;
-                    if (!TryEarCylinder(f, out var car, out var cax)) continue;
-                    var circ = car.CircleAt(0);
+                    if (!TryEarCylinder(f, out var cyl, out var cax)) continue;
+                    var circ = cyl.CircleAt(0);
                     // 半径已经是目标值的耳朵不动它
                     if (Math.Abs(circ.Radius - R) < 0.05) continue;
-                    if (!Concave(f, car)) continue;
-                    var sibs = new List<(int ax, double plane, Vector3d n)>();
-                    CollectWalls(f, cax, sibs, ref B);
+                    if (!Concave(f, cyl)) continue;
+                    var walls = new List<(int ax, double plane, Vector3d n)>();
+                    CollectWalls(f, cax, walls, ref B);
                     // 墙不够两块时，把同轴的相邻小凹圆柱面并进来一起找墙
-                    var mergedFaces = new List<(BrepFace face, Cylinder car)> { (f, car) };
-                    if (sibs.Count < 2)
+                    var mergedFaces = new List<(BrepFace face, Cylinder cyl)> { (f, cyl) };
+                    if (walls.Count < 2)
                     {
                         foreach (int ei in f.AdjacentEdges())
                         {
@@ -114,15 +114,15 @@ namespace Norroria.Gh
                             {
                                 if (fi2 == f.FaceIndex || used.Contains(fi2) || mergedFaces.Any(m => m.face.FaceIndex == fi2)) continue;
                                 var f2 = B.Faces[fi2];
-                                if (!TryEarCylinder(f2, out var car2, out var cax2) || cax2 != cax) continue;
-                                if (car2.CircleAt(0).Radius > 1) continue;
-                                if (!Concave(f2, car2)) continue;
-                                mergedFaces.Add((f2, car2));
-                                CollectWalls(f2, cax, sibs, ref B);
+                                if (!TryEarCylinder(f2, out var cyl2, out var cax2) || cax2 != cax) continue;
+                                if (cyl2.CircleAt(0).Radius > 1) continue;
+                                if (!Concave(f2, cyl2)) continue;
+                                mergedFaces.Add((f2, cyl2));
+                                CollectWalls(f2, cax, walls, ref B);
                             }
                         }
                     }
-                    if (sibs.Count != 2 || sibs[0].ax == sibs[1].ax)
+                    if (walls.Count != 2 || walls[0].ax == walls[1].ax)
                     {
                         ambig++;
                         bad.Add(f.GetBoundingBox(true).Center);    // 不是标准耳朵：没有双墙 / 两墙平行，跳过
@@ -136,60 +136,60 @@ namespace Norroria.Gh
                         vMax = Math.Max(vMax, C(bbF.Max, cax));
                     }
                     var cp = Point3d.Origin;          // 角点 = 两墙平面交线上、耳朵底端那点
-                    cp = SetC(cp, sibs[0].ax, sibs[0].plane);
-                    cp = SetC(cp, sibs[1].ax, sibs[1].plane);
+                    cp = SetC(cp, walls[0].ax, walls[0].plane);
+                    cp = SetC(cp, walls[1].ax, walls[1].plane);
                     cp = SetC(cp, cax, vMin);
-                    var cx = sibs[0].n + sibs[1].n;
-                    cx.Unitize();
-                    double ow = 0;                              // 老耳朵圆柱离角点最远的外缘
+                    var bisector = walls[0].n + walls[1].n;
+                    bisector.Unitize();
+                    double outerR = 0;                          // 老耳朵圆柱离角点最远的外缘
                     foreach (var mf in mergedFaces)
                     {
-                        var cc = mf.car.CircleAt(0);
+                        var cc = mf.cyl.CircleAt(0);
                         double d2 = 0;
                         for (int a = 0; a < 3; a++) if (a != cax) { var dd = C(cc.Plane.Origin, a) - C(cp, a); d2 += dd * dd; }
-                        ow = Math.Max(ow, Math.Sqrt(d2) + cc.Radius);
+                        outerR = Math.Max(outerR, Math.Sqrt(d2) + cc.Radius);
                     }
                     if (mergedFaces.Count > 1) foreach (var mf in mergedFaces) used.Add(mf.face.FaceIndex);
-                    corners.Add((cp, cx, cax, vMin, vMax, cp, ow));
+                    corners.Add((cp, bisector, cax, vMin, vMax, cp, outerR));
                 }
                 var tols = new[] { 0.001, 0.0001, tol, 0.005 };
                 int done = 0, lost = 0;
                 if (corners.Count > 0)
                 {
-                    var cutters = new List<Brep>();
+                    var fills = new List<Brep>();
                     var cutCore = new List<Brep>();
                     var cutPts = new List<Point3d>();
                     foreach (var cp in corners)
                     {
                         double size = cp.outerR * 3 + R * 3;
                         var quad = QuadrantBox(cp, size);
-                        var coreP = SetC(cp.P + cp.cx * R, cp.cax, cp.vMin - 0.05);   // 新耳朵圆心：从角点沿角平分方向移 R
+                        var coreP = SetC(cp.P + cp.bisector * R, cp.cax, cp.vMin - 0.05);   // 新耳朵圆心：从角点沿角平分方向移 R
                         // 填块 = 角点周围盖住老耳朵的圆柱减去外侧象限
-                        var run = new Cylinder(new Circle(new Plane(SetC(cp.bc, cp.cax, cp.vMin), AxV(cp.cax)), cp.outerR + 0.1), cp.vMax - cp.vMin).ToBrep(true, true);
-                        var cut = DiffAll(run, new[] { quad }, tols);
-                        if (cut == null) { lost++; bad.Add(cp.P); }
-                        else { cutters.Add(cut); cutCore.Add(new Cylinder(new Circle(new Plane(coreP, AxV(cp.cax)), R), cp.vMax - cp.vMin + 0.1).ToBrep(true, true)); cutPts.Add(cp.P); }
+                        var coverCyl = new Cylinder(new Circle(new Plane(SetC(cp.bc, cp.cax, cp.vMin), AxV(cp.cax)), cp.outerR + 0.1), cp.vMax - cp.vMin).ToBrep(true, true);
+                        var fill = DiffAll(coverCyl, new[] { quad }, tols);
+                        if (fill == null) { lost++; bad.Add(cp.P); }
+                        else { fills.Add(fill); cutCore.Add(new Cylinder(new Circle(new Plane(coreP, AxV(cp.cax)), R), cp.vMax - cp.vMin + 0.1).ToBrep(true, true)); cutPts.Add(cp.P); }
                     }
-                    if (cutters.Count > 0)
+                    if (fills.Count > 0)
                     {
                         // 一次把所有填块并进 B；失败则逐块 union
-                        Brep trimmed = null;
+                        Brep filled = null;
                         var tmp = new List<Brep> { B };
-                        tmp.AddRange(cutters);
-                        foreach (var tol2 in tols) { trimmed = AutoFitComponent.PickMain(Brep.CreateBooleanUnion(tmp, tol2)); if (trimmed != null) break; }
-                        if (trimmed != null) { B = trimmed; }
+                        tmp.AddRange(fills);
+                        foreach (var tol2 in tols) { filled = AutoFitComponent.PickMain(Brep.CreateBooleanUnion(tmp, tol2)); if (filled != null) break; }
+                        if (filled != null) { B = filled; }
                         else
                         {
                             int k = 0;
-                            foreach (var c2 in cutters) { var t = Unify(B, c2, tols); if (t != null) { B = t; k++; } else { lost++; bad.Add(cutPts[k]); cutCore.RemoveAt(k); cutPts.RemoveAt(k); } }
+                            foreach (var c2 in fills) { var t = Unify(B, c2, tols); if (t != null) { B = t; k++; } else { lost++; bad.Add(cutPts[k]); cutCore.RemoveAt(k); cutPts.RemoveAt(k); } }
                         }
                         B.MergeCoplanarFaces(0.001);
                     }
                     if (cutCore.Count > 0)
                     {
                         // 一次差掉所有新耳朵圆柱；失败则逐条差
-                        var cores = DiffAll(B, cutCore.ToArray(), tols);
-                        if (cores != null) { B = cores; done = cutCore.Count; }
+                        var recut = DiffAll(B, cutCore.ToArray(), tols);
+                        if (recut != null) { B = recut; done = cutCore.Count; }
                         else
                         {
                             int keepLost = 0;
@@ -217,7 +217,7 @@ namespace Norroria.Gh
         }
 
         /// <summary>外侧象限方块：沿耳朵轴覆盖 [vMin-0.05, vMax+0.05]，另两维从角点朝角平分方向的符号一侧伸出 size。</summary>
-        static Brep QuadrantBox((Point3d P, Vector3d cx, int cax, double vMin, double vMax, Point3d bc, double outerR) cp, double size)
+        static Brep QuadrantBox((Point3d P, Vector3d bisector, int cax, double vMin, double vMax, Point3d bc, double outerR) cp, double size)
         {
             var ix = new Interval[3];
             for (int a = 0; a < 3; a++)
@@ -229,7 +229,7 @@ namespace Norroria.Gh
                 else
                 {
                     double o = C(cp.P, a);
-                    ix[a] = C(cp.cx, a) >= 0 ? new Interval(o, o + size) : new Interval(o - size, o);
+                    ix[a] = C(cp.bisector, a) >= 0 ? new Interval(o, o + size) : new Interval(o - size, o);
                 }
             }
             return new Box(Plane.WorldXY, ix[0], ix[1], ix[2]).ToBrep();
@@ -257,8 +257,8 @@ namespace Norroria.Gh
                     int ax2 = AxisOf(n);
                     if (ax2 < 0 || ax2 == cax) continue;
                     double p0 = C(pl.Origin, ax2);
-                    int pass = ws.FindIndex(w => w.ax == ax2 && Math.Abs(w.plane - p0) < 0.05);
-                    if (pass < 0) ws.Add((ax2, p0, n));
+                    int existing = ws.FindIndex(w => w.ax == ax2 && Math.Abs(w.plane - p0) < 0.05);
+                    if (existing < 0) ws.Add((ax2, p0, n));
                 }
             }
         }

@@ -68,12 +68,12 @@ namespace Norroria.Gh
 
             for (int i = 0; i < source.Length; i++)
             {
-                Curve source1 = source[i];
-                if (source1 == null) continue;
+                Curve curve = source[i];
+                if (curve == null) continue;
 
-                if (!TryPolylineVertices(source1, tolerance, out List<Point3d> points, out bool closed))
+                if (!TryPolylineVertices(curve, tolerance, out List<Point3d> points, out bool closed))
                 {
-                    output.Add(source1.DuplicateCurve());
+                    output.Add(curve.DuplicateCurve());
                     unchanged++;
                     Count(counts, "curve could not be linearized");
                     continue;
@@ -91,7 +91,7 @@ namespace Norroria.Gh
                     continue;
                 }
 
-                List<ArcRun> runs = FindArcRuns(points, closed, source1, target, tolerance,
+                List<ArcRun> runs = FindArcRuns(points, closed, curve, target, tolerance,
                                                 out List<Point3d> ordered, out List<string> localReasons);
                 foreach (string reason in localReasons) Count(counts, reason);
                 foundRuns += runs.Count;
@@ -99,7 +99,7 @@ namespace Norroria.Gh
                 List<ArcRun> walled = runs.Where(r => HasAdjacentWalls(r, ordered, closed)).ToList();
                 if (walled.Count > 0)
                 {
-                    Curve spliced = SpliceEars(source1, closed, walled, ears, tolerance, out string spliceWhy);
+                    Curve spliced = SpliceEars(curve, closed, walled, ears, tolerance, out string spliceWhy);
                     if (spliced != null)
                     {
                         output.Add(spliced);
@@ -135,7 +135,7 @@ namespace Norroria.Gh
                     Count(counts, "stand-alone ear arc has no neighbouring 90° corner");
                 }
 
-                output.Add(source1.DuplicateCurve());
+                output.Add(curve.DuplicateCurve());
                 unchanged++;
                 if (closed && !string.IsNullOrWhiteSpace(closedWhy)) Count(counts, closedWhy);
                 else if (runs.Count == 0 && localReasons.Count == 0) Count(counts, "no short circular run below Ear R");
@@ -413,18 +413,18 @@ namespace Norroria.Gh
                 return false;
             }
 
-            var style = new Arc(corner + alongBefore * pullBack, corner,
+            var earArc = new Arc(corner + alongBefore * pullBack, corner,
                                 corner + alongAfter * pullBack);
-            if (!style.IsValid)
+            if (!earArc.IsValid)
             {
                 why = $"{run.Where}: the Style D arc is degenerate";
                 return false;
             }
 
             run.Corner = corner;
-            run.NewStart = style.StartPoint;
-            run.NewEnd = style.EndPoint;
-            run.NewArc = new ArcCurve(style);
+            run.NewStart = earArc.StartPoint;
+            run.NewEnd = earArc.EndPoint;
+            run.NewArc = new ArcCurve(earArc);
             return true;
         }
 
@@ -530,12 +530,12 @@ namespace Norroria.Gh
 
             foreach (var (a, b, run) in ordered)
             {
-                if (!source.ClosestPoint(run.Points[run.Points.Count / 2], out double contains))
+                if (!source.ClosestPoint(run.Points[run.Points.Count / 2], out double midT))
                 {
                     why = $"{run.Where}: the old ear is not on this curve";
                     return null;
                 }
-                double offset = Offset(contains);
+                double offset = Offset(midT);
                 if (b <= a || offset < a || offset > b)
                 {
                     why = $"{run.Where}: the old ear is not inside the interval being replaced";

@@ -110,18 +110,18 @@ namespace Norroria.Gh
                 var g = new PanelGeom {
                     Origin = frame.DoorEdgeStart + frame.Track * (c * (L - o)) + frame.Inward * (off + (c % 2) * (bodyWidth + r) + tongueShift) - frame.Up * d1,
                     Ex = frame.Track, Ey = frame.Up, Ez = frame.Outward, L = L, W = W, T = tD, Align = PanelAlignment.Standard90 };
-                var dm = BoardMaterial.Resolve(null, tD);
-                doorOuts.Add(new PanelResult { Id = InstanceGuid.ToString("N").Substring(0, 8) + ":" + (c + 1), Name = "Door" + (c + 1), Role = PanelRole.Door, MaterialName = dm.Name, Material = dm,
+                var doorMaterial = BoardMaterial.Resolve(null, tD);
+                doorOuts.Add(new PanelResult { Id = InstanceGuid.ToString("N").Substring(0, 8) + ":" + (c + 1), Name = "Door" + (c + 1), Role = PanelRole.Door, MaterialName = doorMaterial.Name, Material = doorMaterial,
                     Length = L, Width = W, Thickness = tD, Qty = 1, Geom = g });
                 panels.Add(Conv.BoardBrep(g));                               // the panel in the model follows the same-sized door, so checks don't need a mental side-by-side
             }
 
-            var jout = new SlidingDoorJointRule { Name = "Sliding Doors (" + bot.Name + "-" + top.Name + ")", PanelA = bot.Key, PanelB = top.Key,
+            var rule = new SlidingDoorJointRule { Name = "Sliding Doors (" + bot.Name + "-" + top.Name + ")", PanelA = bot.Key, PanelB = top.Key,
                 DoorNames = doorOuts.Select(x => x.Key).ToList(), D1 = d1, E = e, Rib = r, TrackOffset = off, D2 = d2, Overlap = o,
                 EdgeIndex = edge,
                 TongueThickness = tongue, TonguePos = pos == 2 ? TongueSide.Outer : pos == 1 ? TongueSide.Inner : TongueSide.Center,
                 TrackEars = trackEars, ShelfClearance = avoidanceGap };
-            DA.SetData(0, JointData.Wrap(jout, new[] { bot, top }.Concat(doorOuts)));
+            DA.SetData(0, JointData.Wrap(rule, new[] { bot, top }.Concat(doorOuts)));
             DA.SetDataList(1, doorOuts.Select(x => new GH_ObjectWrapper(x)));
             DA.SetDataList(2, panels);
         }

@@ -92,35 +92,35 @@ namespace Norroria.Gh
             try { report = Evaluator.Solve(boards, joints, fit, tool); }
             catch (Exception ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, ex.Message); return; }
 
-            var fb = new List<Brep>(); var fc = new List<Curve>(); var sb = new List<string>();
+            var breps = new List<Brep>(); var featureCurves = new List<Curve>(); var reportLines = new List<string>();
             foreach (var b in boards)
             {
                 int unions, cuts;
                 Brep solid = Conv.SolidBrep(b, out unions, out cuts);
-                fb.Add(solid);
+                breps.Add(solid);
                 if (unions > 0 || cuts > 0)
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
                         b.Name + ": " + unions + " tenon union(s) and " + cuts +
                         " machining cut(s) could not be represented in Panels P. Features F and Parts D remain the manufacturing reference.");
-                foreach (var f in b.Features) Conv.AddFeatureCurves(fc, b.Geom, f);
-                sb.Add(string.Format("{0,-10} {1,7:0.0} x {2,6:0.0} x {3:0.0}  [{4}]", b.Name, b.Length, b.Width, b.Thickness, b.MaterialName));
+                foreach (var f in b.Features) Conv.AddFeatureCurves(featureCurves, b.Geom, f);
+                reportLines.Add(string.Format("{0,-10} {1,7:0.0} x {2,6:0.0} x {3:0.0}  [{4}]", b.Name, b.Length, b.Width, b.Thickness, b.MaterialName));
             }
-            sb.Add(""); sb.AddRange(report);
+            reportLines.Add(""); reportLines.AddRange(report);
             if (tags)
             {
                 // one dot per joint: the midpoint of each joint's board anchors (at the boards' middle height), with a label saying which two boards and which kind
-                var mids = new Dictionary<string, (Point3d sum, int n)>();
+                var anchorSums = new Dictionary<string, (Point3d sum, int n)>();
                 foreach (var b in boards)
                     foreach (var f in b.Features)
                     {
                         Point3d where = FeatureAnchor(b.Geom, f);
-                        mids[f.SourceJoint] = mids.TryGetValue(f.SourceJoint, out var acc) ? (acc.sum + where, acc.n + 1) : (where, 1);
+                        anchorSums[f.SourceJoint] = anchorSums.TryGetValue(f.SourceJoint, out var acc) ? (acc.sum + where, acc.n + 1) : (where, 1);
                     }
-                foreach (var kv in mids) _dots.Add((new Point3d(kv.Value.sum.X / kv.Value.n, kv.Value.sum.Y / kv.Value.n, kv.Value.sum.Z / kv.Value.n), kv.Key));
+                foreach (var kv in anchorSums) _dots.Add((new Point3d(kv.Value.sum.X / kv.Value.n, kv.Value.sum.Y / kv.Value.n, kv.Value.sum.Z / kv.Value.n), kv.Key));
             }
-            DA.SetDataList(0, fb);
-            DA.SetDataList(1, fc);
-            DA.SetData(2, string.Join("\n", sb));
+            DA.SetDataList(0, breps);
+            DA.SetDataList(1, featureCurves);
+            DA.SetData(2, string.Join("\n", reportLines));
             DA.SetDataList(3, boards.Select(b => new GH_ObjectWrapper(b)));
         }
 
