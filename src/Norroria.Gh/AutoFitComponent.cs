@@ -542,18 +542,18 @@ namespace Norroria.Gh
                 var prev = merged[(k - 1 + merged.Count) % merged.Count];
                 var cur = merged[k];
                 if (prev.alongU != cur.alongU)
-                    pts.Add(cur.alongU ? (dp(prev), dp(cur)) : (dp(cur), dp(prev)));
+                    pts.Add(cur.alongU ? (GrownEdgeCoord(prev), GrownEdgeCoord(cur)) : (GrownEdgeCoord(cur), GrownEdgeCoord(prev)));
                 else if (prev.dir == cur.dir)
                 {
                     if (cur.alongU)
                     {
-                        pts.Add((cur.u, dp(prev)));
-                        pts.Add((cur.u, dp(cur)));
+                        pts.Add((cur.u, GrownEdgeCoord(prev)));
+                        pts.Add((cur.u, GrownEdgeCoord(cur)));
                     }
                     else
                     {
-                        pts.Add((dp(prev), cur.v));
-                        pts.Add((dp(cur), cur.v));
+                        pts.Add((GrownEdgeCoord(prev), cur.v));
+                        pts.Add((GrownEdgeCoord(cur), cur.v));
                     }
                 }
                 else return null;
@@ -638,7 +638,7 @@ namespace Norroria.Gh
         }
 
         /// <summary>Coordinate of a grown loop edge: the edge's cross coordinate shifted outward by its offset.</summary>
-        internal static double dp((double u, double v, bool alongU, int dir, double off) s) =>
+        internal static double GrownEdgeCoord((double u, double v, bool alongU, int dir, double off) s) =>
             s.alongU ? s.v + s.dir * s.off : s.u + s.dir * s.off;
     }
 }

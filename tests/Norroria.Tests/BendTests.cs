@@ -10,7 +10,7 @@ using static Norroria.Tests.GhHost;
 
 namespace Norroria.Tests
 {
-    /// <summary>Issue 7: Kerf Bend (surface and solid input), Corner Bend Zones, Bend End Joint → Solve.</summary>
+    /// <summary>Kerf Bend (surface and solid input), Corner Bend Zones, Bend End Joint → Solve.</summary>
     public class BendTests
     {
         static readonly double S = Math.Sqrt(0.5);

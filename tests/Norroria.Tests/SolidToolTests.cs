@@ -8,7 +8,7 @@ using static Norroria.Tests.GhHost;
 
 namespace Norroria.Tests
 {
-    /// <summary>Issue 8: AutoFit and Re-Ear. Their booleans are not rebuilt by the stand-in (null), so these check
+    /// <summary>AutoFit and Re-Ear. Their booleans are not rebuilt by the stand-in (null), so these check
     /// what each finds before its booleans and that the failure is reported, with nothing made up.</summary>
     public class SolidToolTests
     {
