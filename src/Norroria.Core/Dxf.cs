@@ -288,7 +288,7 @@ public static class Dxf {
                     break; }
                 // A through mortise reaching the outline becomes an edge opening; otherwise a rectangle.
                 case MortiseFeature m: {
-                    bool mx = Math.Abs(Math.Cos(m.RotationDeg * Math.PI / 180)) > Math.Sqrt(0.5);
+                    bool mx = m.AlongX;
                     double mhw = (mx ? m.SlotLength : m.SlotWidth) / 2, mhl = (mx ? m.SlotWidth : m.SlotLength) / 2;
                     string layM = m.Through ? "slot_thru" : "slot_blind_d" + F(m.PocketDepth);
                     if (m.Through && BoundaryOpening(m, L, W, p.Name, out int medge, out double mpos, out double mhalf, out double mdepth)) {
@@ -797,7 +797,7 @@ public static class Dxf {
     static bool BoundaryOpening(MortiseFeature m, double L, double W, string panelName,
                                 out int edge, out double pos, out double hw, out double depth) {
         edge = 0; pos = hw = depth = 0;
-        bool alongX = Math.Abs(Math.Cos(m.RotationDeg * Math.PI / 180)) > Math.Sqrt(0.5);
+        bool alongX = m.AlongX;
         double hx = (alongX ? m.SlotLength : m.SlotWidth) / 2;
         double hy = (alongX ? m.SlotWidth : m.SlotLength) / 2;
         double x1 = m.X - hx, x2 = m.X + hx, y1 = m.Y - hy, y2 = m.Y + hy;

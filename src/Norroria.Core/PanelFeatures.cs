@@ -40,6 +40,8 @@ namespace Norroria
         public bool Through = true;         // cut through the material?
         public bool Dogbone = true;         // dogbone the corners?
         public double DogboneRadius;        // the tool relief radius (= tool radius × 1.1)
+        /// <summary>The slot length runs along local X: the rotation lies within 45° of 0° or 180°.</summary>
+        public bool AlongX => Math.Abs(Math.Cos(RotationDeg * Math.PI / 180)) > Math.Sqrt(0.5);
     }
 
     /// <summary>A groove along a straight line across the panel.</summary>

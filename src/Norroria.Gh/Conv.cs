@@ -331,7 +331,7 @@ namespace Norroria.Gh
                 }
                 else if (f is MortiseFeature m)
                 {
-                    bool alongX = Math.Abs(Math.Cos(Rhino.RhinoMath.ToRadians(m.RotationDeg))) > Math.Sqrt(0.5);
+                    bool alongX = m.AlongX;
                     double hx = (alongX ? m.SlotLength : m.SlotWidth) / 2;
                     double hy = (alongX ? m.SlotWidth : m.SlotLength) / 2;
                     double cz1 = m.Through ? zlo - Overcut : (m.Face == FaceSide.Top ? zhi - m.PocketDepth : zlo - Overcut);
